@@ -1101,7 +1101,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     }
 
     /// <summary>Casts the next attack on whoever is nearest. Host only.</summary>
-    internal static void DebugAttack(Attack? which)
+    internal static void DebugAttack(Attack? which = null)
     {
         foreach (var brain in Shell.Living())
         {

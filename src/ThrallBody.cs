@@ -635,6 +635,6 @@ internal sealed class ThrallBody : MonoBehaviour
     {
         // The body is removed only in these modes; otherwise it is kept for when the object is
         // enabled again.
-        if (worn && Thrall && Thrall.Mode is ThrallMode.Armour or ThrallMode.Crumble) Undress();
+        if (worn && Thrall && Thrall.Mode is ThrallMode.Down or ThrallMode.Crumble) Undress();
     }
 }

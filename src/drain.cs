@@ -148,7 +148,7 @@ internal sealed class Drain : MonoBehaviour
     internal void Stop()
     {
         phase = DrainPhase.Off;
-        if (gather) gather.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClearing);
+        if (gather) gather.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         if (loop) loop.Stop();
         strength = extend = 0f;
         connected = false;

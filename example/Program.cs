@@ -1,0 +1,52 @@
+// The example start: the host's part and no more. It boots the host stand-in, has the loader load
+// the plug-in from the folder it runs in (config in BepInEx/config/), starts a level and reads the
+// commands of ../shared/jobs.md from standard input, one per line, running the player loop.
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+
+static class Program
+{
+    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+    static int Main()
+    {
+        BepInEx.Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+        Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "necromancer-example");
+        Host.Boot();
+        Host.LoadPlugin(typeof(CysaVel.Plugin));
+        Host.NewLevel();
+        Host.Run(0.1f);
+
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            int hash = line.IndexOf('#');
+            string[] a = (hash >= 0 ? line[..hash] : line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) continue;
+            Console.WriteLine("> " + string.Join(' ', a));
+            try { Command(a); }
+            catch (Exception e) when (e is ArgumentException or FormatException or IndexOutOfRangeException) { Console.WriteLine($"  ? {e.Message}"); }
+        }
+        return 0;
+    }
+
+    static void Command(string[] a)
+    {
+        switch (a[0])
+        {
+            case "wait": Host.Run(F(a[1])); break;
+            case "status": Console.WriteLine(Host.Status()); break;
+            case "level": Host.NewLevel(); Host.Run(0.1f); break;
+            case "player": Host.AddPlayer(a[1], F(a[2]), F(a[3])); break;
+            case "move": Host.Place(Host.Player(a[1]), F(a[2]), F(a[3])); break;
+            case "face": Host.Face(Host.Player(a[1]), F(a[2]), F(a[3])); break;
+            case "crouch": case "crawl": case "stand": Host.Pose(Host.Player(a[1]), a[0]); break;
+            case "noise": Host.Noise(new Vector3(F(a[1]), 0f, F(a[2]))); break;
+            case "leave": Host.Leave(); break;
+            case "press": Host.Press(a[1]); break;
+            default: Console.WriteLine($"  ? unknown command {a[0]}"); break;
+        }
+    }
+}

@@ -1,0 +1,51 @@
+// The shared host for every test: the game booted and the plug-in loaded once per run (it keeps
+// static state and Harmony patches once per process), then a fresh level per test.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CysaVel.Tests;
+
+internal static class Game
+{
+    internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "necromancer-tests-" + System.Environment.ProcessId);
+    internal static readonly List<string> Log = new();
+    internal static Plugin Plugin;
+
+    static Game()
+    {
+        BepInEx.Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
+        Application.temporaryCachePath = Path.Combine(Folder, "cache");
+        ManualLogSource.LineWritten += Log.Add;
+        Host.Boot();
+        Plugin = (Plugin)Host.LoadPlugin(typeof(Plugin));
+        Plugin.Verbose.Value = true;
+    }
+
+    /// <summary>A new level with just the local player (and any others named) in the truck room.</summary>
+    internal static PlayerAvatar Level(params string[] others)
+    {
+        Random.InitState(7);
+        foreach (var p in Host.Players.Skip(1).ToList()) { Host.Players.Remove(p); GameDirector.instance.PlayerList.Remove(p); Object.DestroyImmediate(p.gameObject); }
+        if (Host.Players.Count == 0) Host.AddPlayer("Ann", 3, 4);
+        foreach (var name in others) Host.AddPlayer(name, 4, 4);
+        Host.NewLevel();
+        Log.Clear();
+        Photon.Pun.PhotonNetwork.Sent.Clear();
+        return Host.Players[0];
+    }
+
+    internal static bool Logged(string part) => Log.Any(l => l.Contains(part));
+
+    /// <summary>Runs frames until the condition holds or the time is up; true if it held.</summary>
+    internal static bool RunUntil(System.Func<bool> done, float seconds)
+    {
+        for (float t = 0; t < seconds; t += 1f / 60f) { if (done()) return true; Engine.Frame(1f / 60f); }
+        return done();
+    }
+}
