@@ -34,9 +34,9 @@ internal static class Game
         foreach (var p in Host.Players.Skip(1).ToList()) { Host.Players.Remove(p); GameDirector.instance.PlayerList.Remove(p); Object.DestroyImmediate(p.gameObject); }
         if (Host.Players.Count == 0) Host.AddPlayer("Ann", 3, 4);
         foreach (var name in others) Host.AddPlayer(name, 4, 4);
-        Host.NewLevel();
         Log.Clear();
         Photon.Pun.PhotonNetwork.Sent.Clear();
+        Host.NewLevel();
         return Host.Players[0];
     }
 
