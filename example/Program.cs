@@ -46,6 +46,10 @@ static class Program
             case "noise": Host.Noise(new Vector3(F(a[1]), 0f, F(a[2]))); break;
             case "leave": Host.Leave(); break;
             case "press": Host.Press(a[1]); break;
+            case "hit": Host.Hit(int.Parse(a[1], CultureInfo.InvariantCulture)); break;
+            case "stun": Host.Stun(F(a[1])); break;
+            case "monster": Host.Monster(F(a[1]), F(a[2])); break;
+            case "loot": Host.Loot(F(a[1]), F(a[2])); break;
             default: Console.WriteLine($"  ? unknown command {a[0]}"); break;
         }
     }

@@ -25,6 +25,7 @@ internal static class Game
         Host.Boot();
         Plugin = (Plugin)Host.LoadPlugin(typeof(Plugin));
         Plugin.Verbose.Value = true;
+        while (!Sfx.Loaded) Engine.Frame(1f / 60f);
     }
 
     /// <summary>A new level with just the local player (and any others named) in the truck room.</summary>

@@ -18,7 +18,7 @@ public static class Host
 {
     public static GameObject Managers, Level;
     public static readonly List<PlayerAvatar> Players = new();
-    public static readonly List<PhysGrabObject> Loot = new();
+    public static readonly List<PhysGrabObject> LooseObjects = new();
     static int layerPlayer => LayerMask.NameToLayer("Player");
 
     // ---- the game starting up
@@ -292,8 +292,8 @@ public static class Host
         if (Level) { UnityEngine.Object.DestroyImmediate(Level); RunManager.instance.levelsCompleted++; }
         foreach (var e in EnemyDirector.instance.enemiesSpawned) if (e) UnityEngine.Object.DestroyImmediate(e.gameObject);
         EnemyDirector.instance.enemiesSpawned.Clear();
-        foreach (var l in Loot) if (l) UnityEngine.Object.DestroyImmediate(l.gameObject);
-        Loot.Clear();
+        foreach (var l in LooseObjects) if (l) UnityEngine.Object.DestroyImmediate(l.gameObject);
+        LooseObjects.Clear();
         NavMesh.RemoveAllAreas();
         LightManager.instance.propLights.Clear();
 
@@ -373,6 +373,44 @@ public static class Host
         foreach (var e in EnemyDirector.instance.enemiesSpawned.Where(e => e && e.Spawned)) e.forceLeave = true;
     }
 
+    // a blow or a stun on the Necromancer, from the host
+    public static void Hit(int damage)
+    {
+        var n = Necromancer();
+        if (n && n.Spawned) n.Enemy.Health.Hurt(damage, n.Enemy.transform.forward);
+    }
+
+    public static void Stun(float seconds)
+    {
+        var n = Necromancer();
+        if (n && n.Spawned) n.Enemy.StateStunned.Set(seconds);
+    }
+
+    // a plain host monster (a copy of the Robe) that stands where it is put
+    public static EnemyParent Monster(float x, float z)
+    {
+        var prefab = Resources.Load<GameObject>("Enemies/Enemy - Robe");
+        var parent = EnemyDirector.instance.Create(prefab, null, new Vector3(x, 0f, z), Quaternion.identity);
+        parent.Spawn(new Vector3(x, 0f, z));
+        SemiFunc.EnemySpawn(parent.Enemy);
+        return parent;
+    }
+
+    // a loose object with a rigidbody, grabbable
+    public static PhysGrabObject Loot(float x, float z)
+    {
+        var go = new GameObject("Loot " + LooseObjects.Count) { layer = LayerMask.NameToLayer("PhysGrabObject"), tag = "Phys Grab Object" };
+        go.transform.SetParent(Level.transform, false);
+        go.transform.position = new Vector3(x, 0.25f, z);
+        go.AddComponent<PhotonView>();
+        var grab = go.AddComponent<PhysGrabObject>();
+        grab.rb = go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+        grab.impactDetector = go.AddComponent<PhysGrabObjectImpactDetector>();
+        LooseObjects.Add(grab);
+        return grab;
+    }
+
     public static EnemyParent Necromancer() =>
         EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.enemyName == "Haelnak");
 
@@ -381,15 +419,27 @@ public static class Host
     public static void Run(float seconds) => Engine.Run(seconds);
 
     // ---- what the host sees
+    static string Local()
+    {
+        var post = PostProcessing.Instance;
+        var tints = post.Overrides.Where(o => o.Value.until > Time.time).Select(o => o.Key).ToList();
+        Color filter = post.colorGrading.colorFilter.value;
+        bool graded = filter.r != 1f || filter.g != 1f || filter.b != 1f;
+        return string.Create(CultureInfo.InvariantCulture, $" speed x{PlayerController.instance.speedMultiplier:0.00}") +
+            (tints.Count > 0 ? " screen " + string.Join("+", tints) : "") + (graded ? $" tint {filter}" : "");
+    }
+
     public static string Status()
     {
         var s = new StringBuilder();
         var ci = CultureInfo.InvariantCulture;
         s.Append(ci, $"t={Time.time:0.00} level {(RunManager.instance ? RunManager.instance.levelsCompleted + 1 : 0)} {(SemiFunc.IsMultiplayer() ? "multiplayer" : "single player")}\n");
         foreach (var p in Players.Where(p => p))
-            s.Append(ci, $"  player {p.playerName} at {p.transform.position} health {p.playerHealth.health}{(p.deadSet ? " DEAD" : "")}\n");
+            s.Append(ci, $"  player {p.playerName} at {p.transform.position} health {p.playerHealth.health}{(p.deadSet ? " DEAD" : "")}{(p.isTumbling ? " tumbling" : "")}{(p.isLocal ? Local() : "")}\n");
         foreach (var e in EnemyDirector.instance.enemiesSpawned.Where(e => e))
-            s.Append(ci, $"  enemy {e.enemyName} {(e.Spawned ? "spawned" : "despawned")} at {e.Enemy.transform.position} health {e.Enemy.Health.healthCurrent}/{e.Enemy.Health.health} state {e.Enemy.CurrentState}\n");
+            s.Append(ci, $"  enemy {e.enemyName} {(e.Spawned ? "spawned" : "despawned")} at {e.Enemy.transform.position} health {e.Enemy.Health.healthCurrent}/{e.Enemy.Health.health} state {e.Enemy.CurrentState}{(e.Enemy.IsStunned() ? " stunned" : "")}\n");
+        foreach (var l in LooseObjects.Where(l => l))
+            s.Append(ci, $"  {l.name} at {l.transform.position} moving {l.rb.velocity.magnitude:0.0} m/s\n");
         return s.ToString().TrimEnd('\n');
     }
 }
