@@ -35,6 +35,8 @@ internal static class Game
         foreach (var p in Host.Players.Skip(1).ToList()) { Host.Players.Remove(p); GameDirector.instance.PlayerList.Remove(p); Object.DestroyImmediate(p.gameObject); }
         if (Host.Players.Count == 0) Host.AddPlayer("Ann", 3, 4);
         foreach (var name in others) Host.AddPlayer(name, 4, 4);
+        Host.Players[0].playerHealth.health = 100;
+        Host.Pose(Host.Players[0], "stand");
         Log.Clear();
         Photon.Pun.PhotonNetwork.Sent.Clear();
         Host.NewLevel();
@@ -48,5 +50,28 @@ internal static class Game
     {
         for (float t = 0; t < seconds; t += 1f / 60f) { if (done()) return true; Engine.Frame(1f / 60f); }
         return done();
+    }
+}
+
+/// <summary>Handles on the Necromancer in the current level.</summary>
+internal static class Necro
+{
+    static readonly System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+    internal static EnemyParent Parent => Host.Necromancer();
+    internal static Brain Brain => Parent.GetComponentInChildren<Brain>(true);
+    internal static Mode Mode => (Mode)typeof(Brain).GetField("mode", Private).GetValue(Brain);
+    internal static Vector3 Position => Parent.Enemy.transform.position;
+
+    /// <summary>Stands him at a spot, facing a direction, past his appearance.</summary>
+    internal static void Put(float x, float z, Vector3 facing)
+    {
+        for (int i = 0; i < 2; i++)
+        {
+            Parent.Enemy.EnemyTeleported(new Vector3(x, 0f, z));
+            Quaternion look = Quaternion.LookRotation(facing);
+            Parent.Enemy.transform.rotation = look;
+            typeof(Brain).GetField("facing", Private).SetValue(Brain, look);
+            if (i == 0) Host.Run(3.2f);
+        }
     }
 }

@@ -1,0 +1,163 @@
+using System.Linq;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace CysaVel.Tests;
+
+public class HuntTests
+{
+    // ---- sight
+    static int LooksUntilNoticed(PlayerAvatar p, Vector3 eyes, Vector3 forward, int most = 30)
+    {
+        var sight = new Sight(new GameObject("eyes").transform, () => Plugin.VisionRange.Value);
+        for (int looks = 0; looks < most;)
+        {
+            Engine.Frame(0.25f);
+            looks++;
+            if (sight.Look(eyes, forward).Contains(p)) return looks;
+        }
+        return -1;
+    }
+
+    [Fact]
+    public void SightNeedsMoreLooksTheLowerThePlayer()
+    {
+        var ann = Game.Level();
+        Host.Necromancer().Despawn();
+        Vector3 eyes = new(16f, 1.88f, 6f);
+        Host.Place(ann, 24f, 6f);
+        // noticed on the look after 4, 10 or 20 looks in a row
+        Assert.Equal(5, LooksUntilNoticed(ann, eyes, Vector3.right));
+        Host.Pose(ann, "crouch");
+        Assert.Equal(11, LooksUntilNoticed(ann, eyes, Vector3.right));
+        Host.Pose(ann, "crawl");
+        Assert.Equal(21, LooksUntilNoticed(ann, eyes, Vector3.right));
+        Host.Pose(ann, "stand");
+        Host.Place(ann, 17.5f, 6f);
+        Assert.Equal(1, LooksUntilNoticed(ann, eyes, Vector3.right));
+    }
+
+    [Fact]
+    public void SightStopsAtWallsAndAtItsRange()
+    {
+        var ann = Game.Level();
+        Host.Necromancer().Despawn();
+        Host.Place(ann, 16f, 16f);   // the north room, behind the wall at z = 12
+        Assert.Equal(-1, LooksUntilNoticed(ann, new Vector3(16f, 1.88f, 6f), Vector3.forward, 8));
+        Host.Place(ann, 44f, 6f);    // straight through both doors, 28 m off
+        Assert.Equal(-1, LooksUntilNoticed(ann, new Vector3(16f, 1.88f, 6f), Vector3.right, 8));
+    }
+
+    [Fact]
+    public void HeSpotsChasesAndLosesAPlayer()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 29f, 6f);
+        Assert.True(Game.RunUntil(() => Game.Logged("spotted Ann, 12 m"), 2f));
+        Assert.Equal(Mode.Spot, Necro.Mode);
+        Assert.True(Game.RunUntil(() => Necro.Mode == Mode.Chase, 2f));
+        Host.Place(ann, 36f, 6f);    // beyond his spells' reach: he glides after her
+        Host.Run(0.2f);
+        Vector3 from = Necro.Position;
+        Host.Run(1f);
+        float moved = Vector3.Distance(from, Necro.Position);
+        Assert.InRange(moved, 1.5f, Plugin.ChaseSpeed.Value + 0.05f);
+        // within casting range he holds still
+        Host.Place(ann, Necro.Position.x + 9f, 6f);
+        Host.Run(0.3f);
+        from = Necro.Position;
+        Host.Run(1f);
+        Assert.True(Vector3.Distance(from, Necro.Position) < 0.2f);
+        Host.Place(ann, 46f, 2f);    // out of sight, round the corner of the east room
+        Assert.True(Game.RunUntil(() => Game.Logged("lost Ann"), Plugin.LoseSeconds.Value + 3f));
+        Assert.Equal(Mode.Search, Necro.Mode);
+    }
+
+    [Fact]
+    public void HeGivesUpAfterChaseSeconds()
+    {
+        var ann = Game.Level();
+        Plugin.ChaseSeconds.Value = 2f;
+        try
+        {
+            Necro.Put(16f, 6f, Vector3.right);
+            Host.Place(ann, 29f, 6f);
+            Assert.True(Game.RunUntil(() => Game.Logged("gave up on Ann"), 4f));
+        }
+        finally { Plugin.ChaseSeconds.Value = 40f; }
+    }
+
+    // ---- Drain Life
+    static void DrainAtAnn(PlayerAvatar ann)
+    {
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 24f, 6f);
+        Brain.DebugAttack(Attack.Drain);
+    }
+
+    [Fact]
+    public void DrainLifeHoldsHurtsHealsSlowsAndCoolsDown()
+    {
+        var ann = Game.Level();
+        Necro.Parent.Enemy.Health.healthCurrent = 150;
+        DrainAtAnn(ann);
+        Assert.True(Game.Logged("Drain at Ann"));
+        Host.Run(Plugin.DrainWindUp.Value + 0.05f);
+        Assert.True(Game.Logged("draining Ann"));
+        Host.Run(2f);
+        Assert.InRange(ann.playerHealth.health, 100 - 16, 100 - 12);
+        Assert.InRange(Necro.Parent.Enemy.Health.healthCurrent, 150 + 12, 150 + 16);
+        Assert.Equal(Plugin.DrainSlow.Value, PlayerController.instance.speedMultiplier);
+        Assert.NotEqual(Color.white, PostProcessing.Instance.colorGrading.colorFilter.value);
+        Assert.True(Game.RunUntil(() => Necro.Mode == Mode.DrainEnd, 2.5f));
+        Assert.InRange(ann.playerHealth.health, 100 - 29, 100 - 27);
+        Host.Run(1.5f);
+        Assert.Equal(1f, PlayerController.instance.speedMultiplier);
+        // within the cooldown he picks other spells, never a drain
+        Game.Log.Clear();
+        Host.Run(2.5f);
+        Assert.False(Game.Logged("Drain at"));
+    }
+
+    [Fact]
+    public void DrainBreaksOnRangeCoverBlowsAndStuns()
+    {
+        var ann = Game.Level();
+        DrainAtAnn(ann);
+        Host.Run(1.2f);
+        Host.Place(ann, 31f, 6f);                 // 15 m off
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("drain broke: out of range"));
+
+        ann = Game.Level();
+        DrainAtAnn(ann);
+        Host.Run(1.2f);
+        Host.Place(ann, 24f, 16f);                // behind the north wall
+        Host.Run(0.25f);
+        Assert.False(Game.Logged("drain broke"));
+        Host.Run(0.2f);
+        Assert.True(Game.Logged("drain broke: blocked by Wall"));
+
+        ann = Game.Level();
+        DrainAtAnn(ann);
+        Host.Run(1.2f);
+        Host.Hit(14);
+        Host.Run(0.1f);
+        Assert.False(Game.Logged("drain broke"));
+        Host.Hit(15);
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("drain broke: hit for 15"));
+
+        ann = Game.Level();
+        DrainAtAnn(ann);
+        Host.Run(1.2f);
+        Host.Stun(2f);
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("stunned"));
+        Assert.Equal(Mode.Recover, Necro.Mode);
+        Host.Run(0.3f);
+        Assert.Equal(1f, PlayerController.instance.speedMultiplier);
+    }
+}
