@@ -161,3 +161,173 @@ public class HuntTests
         Assert.Equal(1f, PlayerController.instance.speedMultiplier);
     }
 }
+
+public class AttackTests
+{
+    static GameObject BoltObject() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "Necromancer bolt");
+
+    [Fact]
+    public void TheVoidBoltFliesCurvesAndKnocksAPlayerDown()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 26f, 8f);
+        Brain.DebugAttack(Attack.Bolt);
+        Assert.True(Game.RunUntil(() => BoltObject(), 1f));
+        Vector3 from = BoltObject().transform.position;
+        Host.Run(0.25f);
+        Assert.InRange(Vector3.Distance(from, BoltObject().transform.position), Plugin.BoltSpeed.Value * 0.25f - 0.2f, Plugin.BoltSpeed.Value * 0.25f + 0.2f);
+        Assert.True(Game.RunUntil(() => Game.Logged("bolt hit Ann"), 2f));
+        Assert.Equal(100 - 15, ann.playerHealth.health);
+        Assert.True(ann.isTumbling);
+        Host.Run(Plugin.BoltTumble.Value + 0.1f);
+        Assert.False(ann.isTumbling);
+    }
+
+    [Fact]
+    public void AWallInFrontOfThePlayerTakesTheBolt()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 9f, Vector3.forward);
+        Host.Place(ann, 16f, 13.2f);             // just past the wall at z = 12
+        Brain.DebugAttack(Attack.Bolt);
+        Host.Run(2f);
+        Assert.False(Game.Logged("bolt hit Ann"));
+        Assert.Equal(100, ann.playerHealth.health);
+    }
+
+    [Fact]
+    public void TheBoltHurtsOtherMonstersAndShovesLoot()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 28f, 6f);
+        var robe = Host.Monster(22f, 6f);
+        Brain.DebugAttack(Attack.Bolt);
+        Assert.True(Game.RunUntil(() => Game.Logged("bolt hit a Robe"), 2f));
+        Assert.Equal(100 - 30, robe.Enemy.Health.healthCurrent);
+        Assert.Equal(100, ann.playerHealth.health);
+
+        ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 28f, 6f);
+        var loot = Host.Loot(21f, 6f);
+        loot.transform.position = new Vector3(21f, 1.5f, 6f);
+        loot.OverrideZeroGravity(10f);
+        Brain.DebugAttack(Attack.Bolt);
+        Assert.True(Game.RunUntil(() => loot.rb.velocity.magnitude > 1f, 2f));
+    }
+
+    [Fact]
+    public void AMissedBoltBurstsByItselfAfterThreeSeconds()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 42f, 6f);
+        Brain.DebugAttack(Attack.Bolt);
+        Assert.True(Game.RunUntil(() => BoltObject(), 1f));
+        Host.Place(ann, 3f, 3f);                 // out of its way, behind him: it flies on straight
+        var bolt = BoltObject();
+        Host.Run(2.9f);
+        Assert.True(bolt);
+        Vector3 at = bolt.transform.position;
+        Host.Run(0.3f);
+        Assert.True(!bolt || Vector3.Distance(at, bolt.transform.position) < Plugin.BoltSpeed.Value * 0.15f);
+        Assert.Equal(100, ann.playerHealth.health);
+    }
+}
+
+public class SweepAndHurtTests
+{
+    [Fact]
+    public void TheSweepHitsPlayersMonstersAndLootInItsArc()
+    {
+        var ann = Game.Level("Bob");
+        var bob = Host.Player("Bob");
+        bob.playerHealth.health = 100;
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 17.8f, 6.4f);            // in front, within reach
+        Host.Place(bob, 13.9f, 6f);              // behind him, within reach
+        var robe = Host.Monster(17.2f, 5.0f);
+        var loot = Host.Loot(17.3f, 6.9f);
+        Brain.DebugAttack(Attack.Sweep);
+        Assert.True(Game.RunUntil(() => Game.Logged("swept Ann"), 1f));
+        Assert.Equal(100 - 12, ann.playerHealth.health);
+        Assert.True(ann.isTumbling);
+        Assert.Equal(100, bob.playerHealth.health);
+        Assert.Equal(100 - 20, robe.Enemy.Health.healthCurrent);
+        Assert.True(Game.Logged("hit a Robe"));
+        Assert.True(loot.rb.velocity.magnitude > 1f);
+        Assert.Contains(PhotonNetwork.Sent, s => s.method == "HitRPC");
+    }
+
+    [Fact]
+    public void TheSweepMissesAboveAndBelowItsHeightBand()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 17.8f, 6f);
+        ann.transform.position += Vector3.up * 1.5f;  // chest 2.5 m above his feet
+        Brain.DebugAttack(Attack.Sweep);
+        Host.Run(1f);
+        Assert.Equal(100, ann.playerHealth.health);
+        Assert.False(Game.Logged("swept Ann"));
+    }
+
+    static int HurtLines() => PhotonNetwork.Sent.Count(s => s.method == "SayRPC" && (byte)s.args[0] == (byte)Line.Hurt);
+
+    [Fact]
+    public void ABlowMakesHimCryOutAtMostEveryOneAndAHalfSeconds()
+    {
+        Game.Level("Bob");
+        Necro.Put(40f, 6f, Vector3.right);
+        Host.Hit(5);
+        Host.Run(0.1f);
+        Assert.Equal(1, HurtLines());
+        Assert.Contains(PhotonNetwork.Sent, s => s.method == "CueRPC" || s.method == "SayRPC");
+        Host.Hit(5);
+        Host.Run(1f);
+        Assert.Equal(1, HurtLines());
+        Host.Run(0.5f);
+        Host.Hit(5);
+        Host.Run(0.1f);
+        Assert.Equal(2, HurtLines());
+    }
+
+    [Fact]
+    public void StunnedHeStandsKilledHeCrumblesAndComesBack()
+    {
+        Game.Level();
+        Necro.Put(40f, 6f, Vector3.right);
+        Host.Stun(2f);
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("stunned"));
+        Vector3 at = Necro.Position;
+        Host.Run(1.5f);
+        Assert.True(Vector3.Distance(at, Necro.Position) < 0.1f);
+        Host.Run(1f);
+
+        var necro = Necro.Parent;
+        Host.Hit(500);
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("killed"));
+        Assert.False(necro.Spawned);
+        Assert.Contains(Object.FindObjectsOfType<Remains>(), r => r);
+        Assert.True(Game.RunUntil(() => necro.Spawned, 61f));
+        Assert.True(Game.Logged("back again, #2 this level"));
+    }
+
+    [Fact]
+    public void APlayerHeKillsDiesThroughThePatchedDeathRpc()
+    {
+        var ann = Game.Level();
+        ann.playerHealth.health = 10;
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(ann, 24f, 6f);
+        Brain.DebugAttack(Attack.Bolt);
+        Assert.True(Game.RunUntil(() => ann.deadSet, 2f));
+        Assert.True(Game.Logged("bolt hit Ann: killed"));
+        Assert.True(Game.Logged("killed Ann at"));
+        Assert.True(ann.playerDeathHead.triggered);
+    }
+}

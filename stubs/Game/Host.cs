@@ -44,9 +44,9 @@ public static class Host
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
         NetworkManager.instance.playerAvatarPrefab = MakePlayer("Player Avatar", prefabs.transform);
-        if (withMentalist) Resources.Assets["Enemies/Enemy - Floater"] = MakeEnemy("Enemy - Floater", prefabs.transform, true, 1f, EnemyType.Light);
-        Resources.Assets["Enemies/Enemy - Robe"] = MakeEnemy("Enemy - Robe", prefabs.transform, false, 6f, EnemyType.Heavy);
-        Resources.Assets["Enemies/Enemy - Duck"] = MakeEnemy("Enemy - Duck", prefabs.transform, false, 3f, EnemyType.Medium);
+        if (withMentalist) Resources.Assets["Enemies/Enemy - Floater"] = MakeEnemy("Enemy - Floater", prefabs.transform, true, 1f, EnemyType.Light, 1.2f);
+        Resources.Assets["Enemies/Enemy - Robe"] = MakeEnemy("Enemy - Robe", prefabs.transform, false, 6f, EnemyType.Heavy, 2f);
+        Resources.Assets["Enemies/Enemy - Duck"] = MakeEnemy("Enemy - Duck", prefabs.transform, false, 3f, EnemyType.Medium, 1f);
 
         // the enemy library is a plug-in the loader already loaded
         Chainloader.Provide("REPOLib", "REPOLib", "2.1.0");
@@ -166,7 +166,7 @@ public static class Host
         return head;
     }
 
-    static GameObject MakeEnemy(string name, Transform parent, bool withVisuals, float mass, EnemyType type)
+    static GameObject MakeEnemy(string name, Transform parent, bool withVisuals, float mass, EnemyType type, float height)
     {
         var root = new GameObject(name);
         root.transform.SetParent(parent, false);
@@ -192,9 +192,9 @@ public static class Host
         enemy.NavMeshAgent = controller.AddComponent<EnemyNavMeshAgent>();
         enemy.NavMeshAgent.Agent = agent;
         var followParent = Child(controller.transform, "Follow Parent");
-        var follow = Child(followParent.transform, "Follow", new Vector3(0, 0.8f, 0));
+        var follow = Child(followParent.transform, "Follow", new Vector3(0, height / 2f + 0.1f, 0));
 
-        var rigidbody = Child(enable.transform, "Rigidbody", new Vector3(0, 0.8f, 0));
+        var rigidbody = Child(enable.transform, "Rigidbody", new Vector3(0, height / 2f + 0.1f, 0));
         var body = rigidbody.AddComponent<EnemyRigidbody>();
         body.enemy = enemy;
         body.followTarget = follow.transform;
@@ -210,10 +210,10 @@ public static class Host
         collider.layer = LayerMask.NameToLayer("Enemy");
         collider.tag = "Enemy";
         var capsule = collider.AddComponent<CapsuleCollider>();
-        capsule.height = 1.2f; capsule.radius = 0.3f;
-        Child(rigidbody.transform, "Kill Look At", new Vector3(0, 0.4f, 0.1f));
-        Child(rigidbody.transform, "Vision Transform", new Vector3(0, 0.4f, 0.15f));
-        Child(rigidbody.transform, "Feet Transform", new Vector3(0, -0.8f, 0));
+        capsule.height = height; capsule.radius = 0.3f;
+        Child(rigidbody.transform, "Kill Look At", new Vector3(0, height * 0.35f, 0.1f));
+        Child(rigidbody.transform, "Vision Transform", new Vector3(0, height * 0.35f, 0.15f));
+        Child(rigidbody.transform, "Feet Transform", new Vector3(0, -height / 2f - 0.1f, 0));
         enemy.CenterTransform = center.transform;
 
         if (withVisuals)
