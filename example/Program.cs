@@ -50,6 +50,9 @@ static class Program
             case "stun": Host.Stun(F(a[1])); break;
             case "monster": Host.Monster(F(a[1]), F(a[2])); break;
             case "loot": Host.Loot(F(a[1]), F(a[2])); break;
+            case "grab": Host.Grab(Host.Player(a[1]), Host.Player(a[2])); break;
+            case "release": Host.Release(Host.Player(a[1])); break;
+            case "revive": Host.Player(a[1]).Revive(); break;
             default: Console.WriteLine($"  ? unknown command {a[0]}"); break;
         }
     }

@@ -120,6 +120,7 @@ public class EnemyHealth : MonoBehaviour
     public UnityEvent onHurt = new(), onDeath = new();
     public float resistance, resistanceUntil;
 
+    void Awake() => healthCurrent = health;
     internal void Revive() { dead = false; healthCurrent = health; }
     public void OverrideDamageResistance(float share, float time) { resistance = share; resistanceUntil = Time.time + time; }
 

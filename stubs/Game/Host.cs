@@ -124,9 +124,9 @@ public static class Host
         avatar.playerAvatarVisuals.playerCosmetics = visuals.AddComponent<PlayerCosmetics>();
         var rig = Child(visuals.transform, "[RIG]");
         avatar.playerAvatarVisuals.meshParent = rig;
-        var lean = Child(rig.transform, "code_lean");
-        var bot = Child(lean.transform, "ANIM BOT", new Vector3(0, 0.45f, 0));
-        var bodyBot = Child(bot.transform, "ANIM BODY BOT", new Vector3(0, 0.1f, 0));
+        var bot = Child(rig.transform, "ANIM BOT", new Vector3(0, 0.45f, 0));
+        var lean = Child(bot.transform, "code_lean", new Vector3(0, 0.3f, 0));
+        var bodyBot = Child(lean.transform, "ANIM BODY BOT", new Vector3(0, -0.2f, 0));
         Part(bodyBot.transform, "mesh_body_bot", PlayerMaterial.TintType.Base);
         var bodyTop = Child(bodyBot.transform, "ANIM BODY TOP", new Vector3(0, 0.35f, 0));
         Part(bodyTop.transform, "mesh_body_top", PlayerMaterial.TintType.Base);
@@ -411,6 +411,16 @@ public static class Host
         return grab;
     }
 
+    // a player's hands: hold a dead player's head, or let go
+    public static void Grab(PlayerAvatar who, PlayerAvatar headOwner)
+    {
+        var head = headOwner.playerDeathHead;
+        if (!head || !head.triggered) throw new ArgumentException($"{headOwner.playerName}'s head is not lying about");
+        who.physGrabber.Grab(head.physGrabObject);
+    }
+
+    public static void Release(PlayerAvatar who) => who.physGrabber.ReleaseAll();
+
     public static EnemyParent Necromancer() =>
         EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.enemyName == "Haelnak");
 
@@ -438,6 +448,14 @@ public static class Host
             s.Append(ci, $"  player {p.playerName} at {p.transform.position} health {p.playerHealth.health}{(p.deadSet ? " DEAD" : "")}{(p.isTumbling ? " tumbling" : "")}{(p.isLocal ? Local() : "")}\n");
         foreach (var e in EnemyDirector.instance.enemiesSpawned.Where(e => e))
             s.Append(ci, $"  enemy {e.enemyName} {(e.Spawned ? "spawned" : "despawned")} at {e.Enemy.transform.position} health {e.Enemy.Health.healthCurrent}/{e.Enemy.Health.health} state {e.Enemy.CurrentState}{(e.Enemy.IsStunned() ? " stunned" : "")}\n");
+        foreach (var p in Players.Where(p => p && p.playerDeathHead && p.playerDeathHead.triggered))
+        {
+            var head = p.playerDeathHead;
+            var hands = head.physGrabObject.playerGrabbing.Where(g => g).Select(g => g.playerAvatar.playerName).ToList();
+            s.Append(ci, $"  head of {p.playerName} at {head.transform.position}{(hands.Count > 0 ? " held by " + string.Join(", ", hands) : "")}" +
+                $"{(head.overridePositionRotationTimer > 0f ? " on a neck" : "")}{(head.inTruck ? " in the truck" : "")}{(head.inExtractionPoint ? " in the extraction point" : "")}\n");
+        }
+        s.Append("  lamps " + string.Join(" ", LightManager.instance.propLights.Where(l => l).Select(l => l.lightComponent.intensity.ToString("0.00", ci))) + "\n");
         foreach (var l in LooseObjects.Where(l => l))
             s.Append(ci, $"  {l.name} at {l.transform.position} moving {l.rb.velocity.magnitude:0.0} m/s\n");
         return s.ToString().TrimEnd('\n');

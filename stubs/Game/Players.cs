@@ -183,15 +183,21 @@ public class PhysGrabber : MonoBehaviour
     public PhysGrabObject grabbedPhysGrabObject;
     public PhotonView photonView => GetComponent<PhotonView>();
 
-    // the host's hands: hold an object a little in front of the player
+    /// <summary>How far the grab beam reaches.</summary>
+    public const float Reach = 5f;
+
+    // the host's hands: hold an object within reach; the beam pulls it toward a point in front
     public void Grab(PhysGrabObject target)
     {
         ReleaseAll();
         if (!target) return;
+        if (Vector3.Distance(target.centerPoint, HoldPoint) > Reach) throw new System.ArgumentException($"{target.name} is out of {playerAvatar.playerName}'s reach");
         grabbed = true;
         grabbedPhysGrabObject = target;
         if (!target.playerGrabbing.Contains(this)) target.playerGrabbing.Add(this);
     }
+
+    public Vector3 HoldPoint => playerAvatar.transform.position + Vector3.up * 1.2f + playerAvatar.transform.forward * 0.8f;
 
     public void ReleaseAll()
     {
@@ -208,15 +214,16 @@ public class PhysGrabber : MonoBehaviour
     [PunRPC]
     public void ReleaseObjectRPC(bool physGrabEnded, float disableTimer, int viewID) => ReleaseObject(viewID, disableTimer);
 
-    void LateUpdate()
+    // the beam: a spring toward the hold point, as strong as a player's arms
+    void FixedUpdate()
     {
         if (!grabbed || !grabbedPhysGrabObject || !playerAvatar) return;
         var held = grabbedPhysGrabObject;
-        if (held.rb) held.rb.velocity = Vector3.zero;
-        // a head that something else holds in place stays there; the grabber only pulls
-        var head = held.GetComponent<PlayerDeathHead>();
-        if (head && head.overridePositionRotationTimer > 0f) return;
-        held.transform.position = playerAvatar.transform.position + Vector3.up * 1.2f + playerAvatar.transform.forward * 0.8f;
+        if (!held.rb || held.rb.isKinematic) return;
+        held.OverrideZeroGravity(0.1f);
+        Vector3 pull = (HoldPoint - held.centerPoint) * 20f - held.rb.velocity * 5f;
+        if (pull.magnitude > 60f) pull = pull.normalized * 60f;
+        held.rb.AddForce(pull, ForceMode.Acceleration);
     }
 }
 

@@ -71,6 +71,10 @@ namespace UnityEngine
             angularVelocity += mode is ForceMode.VelocityChange or ForceMode.Acceleration ? t * (mode == ForceMode.Acceleration ? Time.fixedDeltaTime : 1f) : t / Mathf.Max(1e-4f, mass);
         }
 
+        // how far the body's own shape reaches below its centre
+        float Lift => GetComponent<SphereCollider>() is { } sphere ? sphere.WorldRadius
+            : GetComponent<BoxCollider>() is { } box ? box.size.y * 0.5f * Mathf.Abs(transform.lossyScale.y) : 0f;
+
         internal void Integrate(float dt)
         {
             if (isKinematic || destroyed || !gameObject.activeInHierarchy) return;
@@ -78,8 +82,8 @@ namespace UnityEngine
             velocity *= 1f / (1f + drag * dt);
             Vector3 next = transform.position + velocity * dt;
             // a falling body comes to rest on the ground below it
-            if (useGravity && velocity.y < 0f && Physics.Ground(transform.position, out float ground, this) && next.y < ground)
-            { next.y = ground; velocity = new Vector3(velocity.x * 0.8f, 0f, velocity.z * 0.8f); }
+            if (useGravity && velocity.y < 0f && Physics.Ground(transform.position, out float ground, this) && next.y < ground + Lift)
+            { next.y = ground + Lift; velocity = new Vector3(velocity.x * 0.8f, 0f, velocity.z * 0.8f); }
             transform.position = next;
             if (angularVelocity.sqrMagnitude > 1e-8f)
             {
