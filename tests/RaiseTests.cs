@@ -14,12 +14,12 @@ public class RaiseTests
         EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.Spawned && e.enemyName == "Thrall " + p.playerName);
 
     /// <summary>Bob killed beside him, raised; Ann kept safe in the truck room.</summary>
-    internal static EnemyParent RaiseBob(out PlayerAvatar bob)
+    internal static EnemyParent RaiseBob(out PlayerAvatar bob, float x = 19f, float z = 6f)
     {
         Game.Level("Bob");
         bob = Host.Player("Bob");
         Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(bob, 19f, 6f);
+        Host.Place(bob, x, z);
         KillByHim(bob);
         var b = bob;
         Game.RunUntil(() => ThrallOf(b), 6f);
