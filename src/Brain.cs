@@ -564,7 +564,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
         bool behold = mode is Mode.Approach or Mode.Ritual or Mode.Behold;
         looking = behold || lockedOn;
         lookAt = mode == Mode.Behold && raising?.Head ? raising.Head.physGrabObject.centerPoint
-               : mode is Mode.Approach or Mode.Ritual ? RitualSpot + Vector3.up * 0.3f
+               : mode is Mode.Approach or Mode.Ritual or Mode.Behold ? RitualSpot + Vector3.up * 0.3f
                : looking ? PlayerEyes(target)
                : Vector3.zero;
         body.LookAt = looking ? lookAt : null;
