@@ -37,7 +37,11 @@ static class Program
         switch (a[0])
         {
             case "wait": Host.Run(F(a[1])); break;
-            case "status": Console.WriteLine(Host.Status()); break;
+            case "status":
+                Console.WriteLine(Host.Status());
+                foreach (var model in UnityEngine.Object.FindObjectsOfType<CysaVel.Model>())
+                    Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  his model plays {model.Playing ?? "nothing"} at {model.Time:0.00} s"));
+                break;
             case "level": Host.NewLevel(); Host.Run(0.1f); break;
             case "player": Host.AddPlayer(a[1], F(a[2]), F(a[3])); break;
             case "move": Host.Place(Host.Player(a[1]), F(a[2]), F(a[3])); break;

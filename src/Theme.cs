@@ -27,7 +27,7 @@ internal sealed class Theme : MonoBehaviour
         // Loudness is full within 0.25 of the range, and the square root shapes the falloff. With
         // a range of 20, it is full up to 5 away, about 0.5 at 20 and zero from 25.
         float near = Mathf.Sqrt(Mathf.Clamp01(1.25f - Vector3.Distance(AudioManager.instance.AudioListener.transform.position, transform.position) / dist));
-        bool hunt = body.Hunting && !body.Down && !body.Stunned && near > 0;
+        bool hunt = Plugin.ThemeQuiet.Value > 0 && body.Hunting && !body.Down && !body.Stunned && near > 0;
         // The swell builds at 1 per second and drains twice as fast, so 8s of hunting is lost in
         // 4s.
         hunted = hunt ? Mathf.Min(hunted + Time.deltaTime, Swell) : Mathf.Max(0, hunted - Time.deltaTime * 2f);

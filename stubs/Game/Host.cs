@@ -456,6 +456,12 @@ public static class Host
                 $"{(head.overridePositionRotationTimer > 0f ? " on a neck" : "")}{(head.inTruck ? " in the truck" : "")}{(head.inExtractionPoint ? " in the extraction point" : "")}\n");
         }
         s.Append("  lamps " + string.Join(" ", LightManager.instance.propLights.Where(l => l).Select(l => l.lightComponent.intensity.ToString("0.00", ci))) + "\n");
+        foreach (var a in UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying))
+        {
+            var playing = a.OneShots.Select(o => $"{o.clip.name} x{o.volume:0.00}").ToList();
+            if (a.clip && a.time > 0f && a.time < a.clip.length + 1e-3f && (a.loop || a.OneShots.Count == 0)) playing.Insert(0, $"{a.clip.name}{(a.loop ? " (loop)" : "")}");
+            s.Append(ci, $"  sound {a.gameObject.name}: {string.Join(", ", playing)} at volume {a.volume:0.00}\n");
+        }
         foreach (var l in LooseObjects.Where(l => l))
             s.Append(ci, $"  {l.name} at {l.transform.position} moving {l.rb.velocity.magnitude:0.0} m/s\n");
         return s.ToString().TrimEnd('\n');
