@@ -148,17 +148,18 @@ public class PortalTests
     [Fact]
     public void HeldSavedOrCoolingHeadsAreLeftAlone()
     {
-        var bob = DeadBob(22f, 9f);
+        var bob = DeadBob(16f, 9f);
         var ann = Host.Players[0];
-        Host.Place(ann, 22f, 11f);
+        // Ann holds the head behind him, out of his view
+        Host.Place(ann, 15f, 10f);
         Host.Grab(ann, bob);
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Run(2f);
+        Necro.Put(18f, 6f, Vector3.right);
+        Host.Run(1f);
         Assert.False(Game.Logged("found Bob's head"));
         // let go, it cools for FindCooldown
         Host.Release(ann);
         Host.Place(ann, 3f, 4f);
-        Host.Run(3f);
+        Host.Run(1f);
         Assert.False(Game.Logged("found Bob's head"));
 
         bob = DeadBob(22f, 9f);

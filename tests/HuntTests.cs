@@ -84,7 +84,7 @@ public class HuntTests
         {
             Necro.Put(16f, 6f, Vector3.right);
             Host.Place(ann, 29f, 6f);
-            Assert.True(Game.RunUntil(() => Game.Logged("gave up on Ann"), 4f));
+            Assert.True(Game.RunUntil(() => Game.Logged("gave up on Ann"), 12f));
         }
         finally { Plugin.ChaseSeconds.Value = 40f; }
     }

@@ -8,7 +8,7 @@ namespace CysaVel.Tests;
 
 public class KeyTests
 {
-    static readonly (ConfigEntry<Key> entry, Key key)[] Bound =
+    static (ConfigEntry<Key> entry, Key key)[] Bound => new[]
     {
         (Plugin.SpawnKey, Key.F5), (Plugin.ClearKey, Key.F6), (Plugin.AttackKey, Key.F7), (Plugin.StunKey, Key.F8),
         (Plugin.KillKey, Key.F9), (Plugin.PortalKey, Key.F10), (Plugin.RitualKey, Key.F11),
@@ -17,14 +17,13 @@ public class KeyTests
 
     static void WithKeys(System.Action test)
     {
+        _ = Game.Plugin;
         foreach (var (entry, key) in Bound) entry.Value = key;
         try { test(); }
         finally { foreach (var (entry, _) in Bound) entry.Value = Key.None; SemiFunc.TextInputActive = false; }
     }
 
     static void Press(string key, float seconds) { Host.Press(key); Host.Run(seconds); }
-
-    static KeyTests() { _ = Game.Plugin; }
 
     [Fact]
     public void TheHostsKeysSpawnMoveStunKillAndDespawnHim() => WithKeys(() =>
