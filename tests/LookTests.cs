@@ -136,3 +136,29 @@ public class LookTests
         finally { field.SetValue(null, kept); }
     }
 }
+
+public class LookSettingTests
+{
+    [Fact]
+    public void GlowScalesHisLightsAndRitualDimTheLamps()
+    {
+        _ = Game.Plugin;
+        float Eyes() => Necro.Parent.GetComponentsInChildren<Light>(true).First(l => l.name == "Eye light").intensity;
+        Game.Level();
+        Necro.Put(40f, 6f, Vector3.right);
+        Host.Run(0.1f);
+        float normal = Eyes();
+        Plugin.Glow.Value = 2f;
+        Plugin.LampDim.Value = 0f;
+        try
+        {
+            Host.Run(0.1f);
+            Assert.Equal(normal * 2f, Eyes(), 3);
+            // no dimming at all during a ritual
+            var thrall = RaiseTests.RaiseBob(out var bob);
+            Assert.NotNull(thrall);
+            Assert.All(LightManager.instance.propLights, l => Assert.Equal(l.originalIntensity, l.lightComponent.intensity));
+        }
+        finally { Plugin.Glow.Value = 1f; Plugin.LampDim.Value = 1f; }
+    }
+}
