@@ -124,25 +124,25 @@ public class HuntTests
     [Fact]
     public void DrainBreaksOnRangeCoverBlowsAndStuns()
     {
-        var ann = Game.Level();
-        DrainAtAnn(ann);
-        Host.Run(1.2f);
-        Host.Place(ann, 31f, 6f);                 // 15 m off
+        // a fresh drain that holds, then what breaks it
+        static PlayerAvatar Holding()
+        {
+            var ann = Game.Level();
+            DrainAtAnn(ann);
+            Host.Run(1.2f);
+            return ann;
+        }
+        Host.Place(Holding(), 31f, 6f);           // 15 m off
         Host.Run(0.1f);
         Assert.True(Game.Logged("drain broke: out of range"));
 
-        ann = Game.Level();
-        DrainAtAnn(ann);
-        Host.Run(1.2f);
-        Host.Place(ann, 24f, 16f);                // behind the north wall
+        Host.Place(Holding(), 24f, 16f);          // behind the north wall
         Host.Run(0.25f);
         Assert.False(Game.Logged("drain broke"));
         Host.Run(0.2f);
         Assert.True(Game.Logged("drain broke: blocked by Wall"));
 
-        ann = Game.Level();
-        DrainAtAnn(ann);
-        Host.Run(1.2f);
+        Holding();
         Host.Hit(14);
         Host.Run(0.1f);
         Assert.False(Game.Logged("drain broke"));
@@ -150,9 +150,7 @@ public class HuntTests
         Host.Run(0.1f);
         Assert.True(Game.Logged("drain broke: hit for 15"));
 
-        ann = Game.Level();
-        DrainAtAnn(ann);
-        Host.Run(1.2f);
+        Holding();
         Host.Stun(2f);
         Host.Run(0.1f);
         Assert.True(Game.Logged("stunned"));
@@ -164,15 +162,23 @@ public class HuntTests
 
 public class AttackTests
 {
+    /// <summary>A new level, him standing at (x, z) facing along dir, Ann at (annX, annZ), and the attack cast at her.</summary>
+    internal static PlayerAvatar CastAt(Attack attack, float x, float z, Vector3 dir, float annX, float annZ, System.Action before = null)
+    {
+        var ann = Game.Level();
+        Necro.Put(x, z, dir);
+        Host.Place(ann, annX, annZ);
+        before?.Invoke();
+        Brain.DebugAttack(attack);
+        return ann;
+    }
+
     static GameObject BoltObject() => Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "Necromancer bolt");
 
     [Fact]
     public void TheVoidBoltFliesCurvesAndKnocksAPlayerDown()
     {
-        var ann = Game.Level();
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 26f, 8f);
-        Brain.DebugAttack(Attack.Bolt);
+        var ann = CastAt(Attack.Bolt, 16f, 6f, Vector3.right, 26f, 8f);
         Assert.True(Game.RunUntil(() => BoltObject(), 1f));
         Vector3 from = BoltObject().transform.position;
         Host.Run(0.25f);
@@ -187,10 +193,7 @@ public class AttackTests
     [Fact]
     public void AWallInFrontOfThePlayerTakesTheBolt()
     {
-        var ann = Game.Level();
-        Necro.Put(16f, 9f, Vector3.forward);
-        Host.Place(ann, 16f, 13.2f);             // just past the wall at z = 12
-        Brain.DebugAttack(Attack.Bolt);
+        var ann = CastAt(Attack.Bolt, 16f, 9f, Vector3.forward, 16f, 13.2f);   // just past the wall at z = 12
         Host.Run(2f);
         Assert.False(Game.Logged("bolt hit Ann"));
         Assert.Equal(100, ann.playerHealth.health);
@@ -199,32 +202,26 @@ public class AttackTests
     [Fact]
     public void TheBoltHurtsOtherMonstersAndShovesLoot()
     {
-        var ann = Game.Level();
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 28f, 6f);
-        var robe = Host.Monster(22f, 6f);
-        Brain.DebugAttack(Attack.Bolt);
+        EnemyParent robe = null;
+        var ann = CastAt(Attack.Bolt, 16f, 6f, Vector3.right, 28f, 6f, () => robe = Host.Monster(22f, 6f));
         Assert.True(Game.RunUntil(() => Game.Logged("bolt hit a Robe"), 2f));
         Assert.Equal(100 - 30, robe.Enemy.Health.healthCurrent);
         Assert.Equal(100, ann.playerHealth.health);
 
-        ann = Game.Level();
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 28f, 6f);
-        var loot = Host.Loot(21f, 6f);
-        loot.transform.position = new Vector3(21f, 1.5f, 6f);
-        loot.OverrideZeroGravity(10f);
-        Brain.DebugAttack(Attack.Bolt);
+        PhysGrabObject loot = null;
+        CastAt(Attack.Bolt, 16f, 6f, Vector3.right, 28f, 6f, () =>
+        {
+            loot = Host.Loot(21f, 6f);
+            loot.transform.position = new Vector3(21f, 1.5f, 6f);
+            loot.OverrideZeroGravity(10f);
+        });
         Assert.True(Game.RunUntil(() => loot.rb.velocity.magnitude > 1f, 2f));
     }
 
     [Fact]
     public void AMissedBoltBurstsByItselfAfterThreeSeconds()
     {
-        var ann = Game.Level();
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 42f, 6f);
-        Brain.DebugAttack(Attack.Bolt);
+        var ann = CastAt(Attack.Bolt, 16f, 6f, Vector3.right, 42f, 6f);
         Assert.True(Game.RunUntil(() => BoltObject(), 1f));
         Host.Place(ann, 3f, 3f);                 // out of its way, behind him: it flies on straight
         var bolt = BoltObject();
