@@ -164,7 +164,7 @@ public class PortalTests
 
         bob = DeadBob(22f, 9f);
         bob.playerDeathHead.physGrabObject.Teleport(new Vector3(3f, 0.3f, 3f), Quaternion.identity);   // in the truck
-        Necro.Put(8f, 6f, Vector3.left);
+        Necro.Put(8f, 6f, -Vector3.right);
         Host.Run(2f);
         Assert.False(Game.Logged("found Bob's head"));
     }

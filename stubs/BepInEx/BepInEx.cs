@@ -109,8 +109,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -137,7 +135,6 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         readonly List<ConfigEntryBase> entries = new();
         readonly Dictionary<(string, string), string> stored = new();
 

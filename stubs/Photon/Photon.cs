@@ -38,8 +38,6 @@ namespace Photon.Pun
     {
         readonly Queue<object> data = new();
         public bool IsWriting { get; set; }
-        public bool IsReading => !IsWriting;
-        public int Count => data.Count;
         public void SendNext(object o) => data.Enqueue(o);
         public object ReceiveNext() => data.Dequeue();
     }
@@ -49,7 +47,6 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; } = new() { NickName = "host", IsMasterClient = true, IsLocal = true };
         public static Player MasterClient => LocalPlayer;
         public static bool IsMasterClient => true;
-        public static bool InRoom { get; set; }
         /// <summary>Every RPC sent: method, target and arguments, for whoever reads them back.</summary>
         public static readonly List<(string method, RpcTarget target, object[] args)> Sent = new();
         static int nextViewId = 1;
@@ -57,19 +54,11 @@ namespace Photon.Pun
         internal static int Allocate() => nextViewId++;
     }
 
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        PhotonView cached;
-        public PhotonView photonView => cached ? cached : cached = GetComponent<PhotonView>();
-    }
-
     public class PhotonView : MonoBehaviour
     {
         [NonSerialized] int viewId;
         public List<Component> ObservedComponents = new();
         public int ViewID { get => viewId; set { if (viewId != 0) PhotonNetwork.Views.Remove(viewId); viewId = value; if (value != 0) PhotonNetwork.Views[value] = this; } }
-        public bool IsMine => true;
-        public Player Owner => PhotonNetwork.LocalPlayer;
 
         void Awake() { if (viewId == 0) ViewID = PhotonNetwork.Allocate(); }
         void OnDestroy() { if (viewId != 0 && PhotonNetwork.Views.TryGetValue(viewId, out var v) && ReferenceEquals(v, this)) PhotonNetwork.Views.Remove(viewId); }

@@ -30,7 +30,6 @@ namespace UnityEngine.AI
 
         public static void AddArea(float minX, float maxX, float minZ, float maxZ, float y) => areas.Add(new Area { minX = minX, maxX = maxX, minZ = minZ, maxZ = maxZ, y = y });
         public static void RemoveAllAreas() => areas.Clear();
-        public static IReadOnlyList<Area> Areas => areas;
 
         public static int GetSettingsCount() => agentTypes.Count;
         public static NavMeshBuildSettings GetSettingsByIndex(int i) => new() { agentTypeID = agentTypes[i] };
@@ -127,7 +126,6 @@ namespace UnityEngine.AI
         int next;
         public Vector3 destination { get; private set; }
         public bool hasPath => corners.Length > 1 && next < corners.Length;
-        public bool pathPending => false;
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy && NavMesh.OnMesh(transform.position);
         public float remainingDistance
         {
@@ -139,7 +137,6 @@ namespace UnityEngine.AI
                 return d;
             }
         }
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
 
         static NavMeshAgent() { Engine.PreUpdate += () => { foreach (var a in FindObjectsOfType<NavMeshAgent>()) a.Move(Time.deltaTime); }; }
 

@@ -66,7 +66,6 @@ namespace UnityEngine
         }
         public void Play() { playing = true; startedAt = Time.time; }
         public void Stop() { playing = false; offset = 0f; OneShots.Clear(); }
-        public void Pause() { offset = time; playing = false; }
         public void PlayOneShot(AudioClip c, float volumeScale = 1f)
         {
             if (c) OneShots.Add((c, volumeScale, Time.time + c.length / Math.Max(0.01f, pitch)));

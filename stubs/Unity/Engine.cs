@@ -37,13 +37,10 @@ namespace UnityEngine
                 }
             }
         }
-        public static Vector2 insideUnitCircle { get { var v = insideUnitSphere; return new Vector2(v.x, v.z); } }
     }
 
     public static class Debug
     {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine(m);
         public static void LogError(object m) => Console.WriteLine(m);
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
@@ -236,7 +233,6 @@ namespace UnityEngine
             if (!co.done) coroutines.Add(co);
             return co;
         }
-        internal static void StopAll(MonoBehaviour owner) { foreach (var c in coroutines) if (c.owner == (object)owner) c.done = true; }
 
         static bool Waiting(Coroutine co) => co.wait switch
         {

@@ -13,9 +13,7 @@ namespace UnityEngine
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
         public static Vector3 right => new(1, 0, 0);
-        public static Vector3 left => new(-1, 0, 0);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -136,7 +134,6 @@ namespace UnityEngine
         // Unity's order: rotate about z, then x, then y
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -218,7 +215,6 @@ namespace UnityEngine
         float[] m;
         float this[int r, int c] { get => (m ??= Identity())[r * 4 + c]; set => (m ??= Identity())[r * 4 + c] = value; }
         static float[] Identity() => new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-        public static Matrix4x4 identity => new() { m = Identity() };
 
         public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s)
         {
@@ -232,10 +228,6 @@ namespace UnityEngine
             { float s = 0; for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j]; r[i, j] = s; }
             return r;
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
         public Matrix4x4 inverse
         {
             get
@@ -265,7 +257,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
         public static Color black => new(0, 0, 0, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -273,7 +264,6 @@ namespace UnityEngine
         }
         public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
         public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
@@ -287,7 +277,6 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public void Encapsulate(Vector3 p)
@@ -314,16 +303,13 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int i) => Math.Abs(i);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Exp(float f) => MathF.Exp(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);

@@ -26,7 +26,6 @@ namespace UnityEngine.Events
         [NonSerialized] readonly List<Action> listeners = new();
         public List<Action> PersistentCalls = new();
         public void AddListener(Action a) => listeners.Add(a);
-        public void RemoveListener(Action a) => listeners.Remove(a);
         public void Invoke()
         {
             for (int i = 0; i < PersistentCalls.Count; i++)

@@ -38,18 +38,9 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) { if (o) Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o) { }
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)Engine.Clone(original, null);
-            Transform t = clone is GameObject g ? g.transform : (clone as Component)?.transform;
-            if (t) t.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.Scene().SelectMany(g => g.components).OfType<T>()
                 .Where(c => c is not Behaviour b || b.enabled).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public class ScriptableObject : Object
@@ -67,7 +58,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => owner.tag == t;
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
@@ -121,9 +111,6 @@ namespace UnityEngine
         }
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
-        public void StopAllCoroutines() => Engine.StopAll(this);
-        public void Invoke(string method, float time) => StartCoroutine(Later(method, time));
-        IEnumerator Later(string method, float time) { yield return new WaitForSeconds(time); Send(method); }
     }
 
     public sealed class GameObject : Object
@@ -134,7 +121,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -142,7 +128,6 @@ namespace UnityEngine
             components.Add(transform);
             Engine.Register(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
         public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
@@ -227,8 +212,6 @@ namespace UnityEngine
         [SerializeField] Vector3 localScl = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => parentTransform is null ? this : parentTransform.root;
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public int GetSiblingIndex() => parentTransform is null ? 0 : parentTransform.children.IndexOf(this);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -248,7 +231,6 @@ namespace UnityEngine
             get => parentTransform is null ? localRot : parentTransform.rotation * localRot;
             set => localRot = parentTransform is null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -268,11 +250,7 @@ namespace UnityEngine
         static float Div(float a, float b) => MathF.Abs(b) < 1e-9f ? 0f : a / b;
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public void LookAt(Vector3 p) { Vector3 d = p - position; if (d.sqrMagnitude > 1e-9f) rotation = Quaternion.LookRotation(d); }
-        public void Rotate(Vector3 axis, float degrees) => localRot = localRot * Quaternion.AngleAxis(degrees, axis);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;

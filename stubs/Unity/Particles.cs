@@ -16,12 +16,8 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public int particleCount => isPlaying ? 1 : 0;
         public void Play() => isPlaying = true;
-        public void Play(bool withChildren) => Play();
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
-        public void Stop() => isPlaying = false;
-        public void Emit(int count) { }
 
         public readonly MainModule main = new();
         public readonly EmissionModule emission = new();
@@ -62,7 +58,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constantMax = curveMultiplier = constant; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = max; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = curveMultiplier = multiplier; this.curve = curve; }
-            public float constant => constantMax;
             public static implicit operator MinMaxCurve(float f) => new(f);
         }
         public struct MinMaxGradient

@@ -39,7 +39,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.GetComponentInParent<Rigidbody>() : null;
     }
 
     public class Rigidbody : Component
@@ -48,11 +47,6 @@ namespace UnityEngine
         public bool isKinematic, useGravity = true;
         public Vector3 velocity, angularVelocity;
         static Rigidbody() { Engine.FixedStep += () => { foreach (var rb in FindObjectsOfType<Rigidbody>()) rb.Integrate(Time.fixedDeltaTime); }; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 f) => AddForce(f, ForceMode.Force);
         public void AddForce(Vector3 f, ForceMode mode)
         {
             if (isKinematic) return;
@@ -97,14 +91,11 @@ namespace UnityEngine
     {
         public bool isTrigger;
         public bool enabled = true;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal bool Live => !destroyed && enabled && gameObject && gameObject.activeInHierarchy;
         // closest point of the shape to p, in world space
         internal abstract Vector3 Closest(Vector3 p);
         // distance along a unit ray to the shape grown by pad, or -1
         internal abstract float Cast(Vector3 origin, Vector3 dir, float pad, out Vector3 normal);
-        public Bounds bounds { get { var c = Closest(transform.position); return new Bounds(c, Vector3.zero); } }
-        public Vector3 ClosestPoint(Vector3 p) => Closest(p);
     }
 
     public class BoxCollider : Collider
@@ -210,8 +201,6 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new(0, -9.81f, 0);
         public static bool queriesHitTriggers = true;
-        public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = -1;
         static readonly HashSet<(Collider, Collider)> ignored = new();
 
 
@@ -219,7 +208,6 @@ namespace UnityEngine
         {
             if (ignore) ignored.Add((a, b)); else ignored.Remove((a, b));
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => ignored.Contains((a, b)) || ignored.Contains((b, a));
 
         internal static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
         {
@@ -264,9 +252,6 @@ namespace UnityEngine
             hit = hits.FirstOrDefault();
             return hits.Count > 0;
         }
-        public static bool Raycast(Vector3 origin, Vector3 dir, out RaycastHit hit, float max, int mask) => Raycast(origin, dir, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 dir, float max, int mask) => Raycast(origin, dir, out _, max, mask, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 a, Vector3 b, int mask) => Raycast(a, b - a, (b - a).magnitude, mask);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 dir, float max, int mask, QueryTriggerInteraction q) => Cast(origin, dir, 0f, max, mask, q).ToArray();
         public static int RaycastNonAlloc(Vector3 origin, Vector3 dir, RaycastHit[] results, float max, int mask, QueryTriggerInteraction q)
         {

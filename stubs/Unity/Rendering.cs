@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public bool enabled = true;
@@ -42,7 +41,7 @@ namespace UnityEngine
         public Transform rootBone;
         public bool updateWhenOffscreen;
     }
-    public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Mesh : Object
     {
@@ -57,7 +56,6 @@ namespace UnityEngine
         public int subMeshCount { get => submeshes.Count; set { while (submeshes.Count < value) submeshes.Add(new int[0]); while (submeshes.Count > value) submeshes.RemoveAt(submeshes.Count - 1); } }
         public int[] triangles { get => submeshes.SelectMany(s => s).ToArray(); set { subMeshCount = 1; submeshes[0] = value; } }
         public void SetTriangles(int[] tris, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); submeshes[submesh] = tris; }
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
         public int vertexCount => vertices.Length;
         public Bounds bounds { get; private set; }
         public void RecalculateBounds()
@@ -96,7 +94,6 @@ namespace UnityEngine
         public TextureFormat format;
         public bool linear;
         internal Color[] pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
@@ -104,7 +101,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void Apply() { }
 
         // reads an image's size and pixels from its bytes (PNG through StbImageSharp)
@@ -148,7 +144,6 @@ namespace UnityEngine
         }
         static string N(int id) => Shader.names[id];
         public void EnableKeyword(string k) => Keywords.Add(k);
-        public void DisableKeyword(string k) => Keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => Keywords.Contains(k);
         public bool HasProperty(string p) => Colors.ContainsKey(p) || Floats.ContainsKey(p) || Textures.ContainsKey(p);
         public bool HasProperty(int id) => HasProperty(N(id));
@@ -206,15 +201,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                    return Mathf.SmoothStep(keys[i - 1].value, keys[i].value, (t - keys[i - 1].time) / Math.Max(1e-6f, keys[i].time - keys[i - 1].time));
-            return keys[^1].value;
-        }
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
