@@ -133,4 +133,34 @@ public class RaiseTests
         }
         finally { Plugin.ThrallKillsRaise.Value = false; }
     }
+
+    [Fact]
+    public void HeGlidesToAFarBodyFirst()
+    {
+        var thrall = RaiseBob(out var bob, 28f, 9f);
+        Assert.True(Game.Logged("gliding to Bob's body"));
+        Assert.NotNull(thrall);
+        Assert.True(Vector3.Distance(Necro.Position, bob.transform.position) <= Plugin.CastDistance.Value + 0.5f);
+    }
+
+    [Fact]
+    public void AStunBreaksTheRitualAndHisDeathCrumblesHisThralls()
+    {
+        Game.Level("Bob");
+        var bob = Host.Player("Bob");
+        Necro.Put(16f, 6f, Vector3.right);
+        Host.Place(bob, 19f, 6f);
+        KillByHim(bob);
+        Assert.True(Game.RunUntil(() => Game.Logged("ritual for Bob"), 2f));
+        Host.Stun(2f);
+        Host.Run(0.1f);
+        Assert.True(Game.Logged("ritual broken; Bob stays dead"));
+        Host.Run(4f);
+        Assert.Null(ThrallOf(bob));
+
+        var thrall = RaiseBob(out _);
+        Host.Hit(500);
+        Assert.True(Game.RunUntil(() => Game.Logged("crumbling: he died"), 0.5f));
+        Assert.True(Game.RunUntil(() => !thrall.Spawned, 3f));
+    }
 }

@@ -22,7 +22,7 @@ public static class Host
     static int layerPlayer => LayerMask.NameToLayer("Player");
 
     // ---- the game starting up
-    public static void Boot(bool withMentalist = true)
+    public static void Boot()
     {
         Managers = new GameObject("Managers");
         GameDirector.instance = Managers.AddComponent<GameDirector>();
@@ -44,7 +44,7 @@ public static class Host
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
         NetworkManager.instance.playerAvatarPrefab = MakePlayer("Player Avatar", prefabs.transform);
-        if (withMentalist) Resources.Assets["Enemies/Enemy - Floater"] = MakeEnemy("Enemy - Floater", prefabs.transform, true, 1f, EnemyType.Light, 1.2f);
+        Resources.Assets["Enemies/Enemy - Floater"] = MakeEnemy("Enemy - Floater", prefabs.transform, true, 1f, EnemyType.Light, 1.2f);
         Resources.Assets["Enemies/Enemy - Robe"] = MakeEnemy("Enemy - Robe", prefabs.transform, false, 6f, EnemyType.Heavy, 2f);
         Resources.Assets["Enemies/Enemy - Duck"] = MakeEnemy("Enemy - Duck", prefabs.transform, false, 3f, EnemyType.Medium, 1f);
 
