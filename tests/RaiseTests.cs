@@ -13,15 +13,21 @@ public class RaiseTests
     internal static EnemyParent ThrallOf(PlayerAvatar p) =>
         EnemyDirector.instance.enemiesSpawned.FirstOrDefault(e => e && e.Spawned && e.enemyName == "Thrall " + p.playerName);
 
-    /// <summary>Bob killed beside him, raised; Ann kept safe in the truck room.</summary>
-    internal static EnemyParent RaiseBob(out PlayerAvatar bob, float x = 19f, float z = 6f)
+    /// <summary>Bob killed by him at (x, z), him at (16, 6); Ann kept safe in the truck room.</summary>
+    internal static PlayerAvatar KillBob(float x = 19f, float z = 6f)
     {
         Game.Level("Bob");
-        bob = Host.Player("Bob");
+        var bob = Host.Player("Bob");
         Necro.Put(16f, 6f, Vector3.right);
         Host.Place(bob, x, z);
         KillByHim(bob);
-        var b = bob;
+        return bob;
+    }
+
+    /// <summary>Bob killed beside him and raised.</summary>
+    internal static EnemyParent RaiseBob(out PlayerAvatar bob, float x = 19f, float z = 6f)
+    {
+        var b = bob = KillBob(x, z);
         Game.RunUntil(() => ThrallOf(b), 6f);
         return ThrallOf(bob);
     }
@@ -70,11 +76,7 @@ public class RaiseTests
     [Fact]
     public void ARevivalBreaksTheRitualAndCrumblesTheThrall()
     {
-        Game.Level("Bob");
-        var bob = Host.Player("Bob");
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(bob, 19f, 6f);
-        KillByHim(bob);
+        var bob = KillBob();
         Assert.True(Game.RunUntil(() => Game.Logged("ritual for Bob"), 2f));
         Host.Run(0.5f);
         bob.Revive();
@@ -146,11 +148,7 @@ public class RaiseTests
     [Fact]
     public void AStunBreaksTheRitualAndHisDeathCrumblesHisThralls()
     {
-        Game.Level("Bob");
-        var bob = Host.Player("Bob");
-        Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(bob, 19f, 6f);
-        KillByHim(bob);
+        var bob = KillBob();
         Assert.True(Game.RunUntil(() => Game.Logged("ritual for Bob"), 2f));
         Host.Stun(2f);
         Host.Run(0.1f);
