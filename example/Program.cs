@@ -4,6 +4,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 static class Program
@@ -16,6 +17,7 @@ static class Program
         Application.temporaryCachePath = Path.Combine(Path.GetTempPath(), "necromancer-example");
         Host.Boot();
         Host.LoadPlugin(typeof(CysaVel.Plugin));
+        Host.Run(2f);                       // the menu, while the plug-in's sounds load
         Host.NewLevel();
         Host.Run(0.1f);
 
@@ -40,7 +42,14 @@ static class Program
             case "status":
                 Console.WriteLine(Host.Status());
                 foreach (var model in UnityEngine.Object.FindObjectsOfType<CysaVel.Model>())
-                    Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  his model plays {model.Playing ?? "nothing"} at {model.Time:0.00} s"));
+                {
+                    var head = model.Part("head");
+                    var look = head ? model.transform.InverseTransformDirection(head.forward) : Vector3.forward;
+                    var lights = model.GetComponentsInChildren<Light>(true).Where(l => l.name is "Eye light" or "Rune light" or "Staff light")
+                        .Select(l => string.Create(CultureInfo.InvariantCulture, $"{l.name} {l.intensity:0.00}"));
+                    Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  his model plays {model.Playing ?? "nothing"} at {model.Time:0.00} s, " +
+                        $"head turned {Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg:0} right {Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg:0} up, {string.Join(", ", lights)}"));
+                }
                 break;
             case "level": Host.NewLevel(); Host.Run(0.1f); break;
             case "player": Host.AddPlayer(a[1], F(a[2]), F(a[3])); break;

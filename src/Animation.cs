@@ -514,18 +514,18 @@ namespace CysaVel
 
         // --- playback -----------------------------------------------------------------
 
-        internal void Play(string name, bool loop = true, float blend = 0.25f, bool instant = false)
+        internal void Play(string name, bool looping = true, float crossfade = 0.25f, bool restart = false)
         {
             if (data == null || !data.Clips.TryGetValue(name, out var clip)) return;
-            // Asking for the running clip again is ignored unless instant is set, so a per-frame
+            // Asking for the running clip again is ignored unless restart is set, so a per-frame
             // Play call does not reset time.
-            if (ReferenceEquals(current, clip) && !instant) return;
+            if (ReferenceEquals(current, clip) && !restart) return;
 
-            previous = current; previousLoop = this.loop; previousTime = time;
-            current = clip; this.loop = loop; time = 0f;
-            // The floor keeps dt / fade finite when a zero blend is asked for.
-            fade = Mathf.Max(0.01f, blend);
-            this.blend = previous == null ? 1f : 0f;
+            previous = current; previousLoop = loop; previousTime = time;
+            current = clip; loop = looping; time = 0f;
+            // The floor keeps dt / fade finite when a zero crossfade is asked for.
+            fade = Mathf.Max(0.01f, crossfade);
+            blend = previous == null ? 1f : 0f;
         }
 
         private void LateUpdate()

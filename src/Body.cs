@@ -176,7 +176,7 @@ internal sealed class Body : MonoBehaviour
         chestLight = Fx.PointLight(chest ? chest : model.transform, Fx.Void, 2f, "Rune light");
         tipLight = Fx.PointLight(staffTip ? staffTip : model.transform, Fx.Void, 3f, "Staff light");
 
-        model.Play("idle", loop: true, blend: 0.01f, instant: true);
+        model.Play("idle", looping: true, crossfade: 0.01f, restart: true);
     }
 
     private static Transform Glow(string name, Transform at, Material material, Vector3 offset)
@@ -414,7 +414,7 @@ internal sealed class Body : MonoBehaviour
         {
             model.Speed = 1f;
             model.gameObject.SetActive(true);
-            model.Play("idle", loop: true, blend: 0.01f, instant: true);
+            model.Play("idle", looping: true, crossfade: 0.01f, restart: true);
         }
     }
 
@@ -511,7 +511,7 @@ internal sealed class Body : MonoBehaviour
         var sprint = current == "glide_fast" ? 1.2f : 1.6f;
         var next = speed < walk ? "idle"
                  : speed > sprint && model.Has("glide_fast") ? "glide_fast" : "glide";
-        model.Play(next, loop: true, blend: 0.35f, instant: false);
+        model.Play(next, looping: true, crossfade: 0.35f, restart: false);
         // Playback speed follows movement, scaled to each gait's reference speed and kept between
         // 0.7 and 1.4.
         model.Speed = next == "idle" ? 1f : Mathf.Clamp(speed / (next == "glide" ? 0.9f : 2f), 0.7f, 1.4f);

@@ -30,7 +30,7 @@ internal sealed class Remains : MonoBehaviour
         collapse = Clips.Event("death", "collapse", length * 0.65f);
         lights = GetComponentsInChildren<Light>();
         model.Speed = 1f;
-        model.Play("death", loop: false, blend: 0.15f, instant: true);
+        model.Play("death", looping: false, crossfade: 0.15f, restart: true);
     }
 
     private void Update() => Safe.Run("remains", () =>

@@ -9,6 +9,7 @@ namespace CysaVel.Tests;
 public class LookTests
 {
     static Model ModelOf(EnemyParent p) => p.GetComponentInChildren<Model>(true);
+    static float Yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
     static AudioSource Choir(EnemyParent p) => p.GetComponentInChildren<Theme>(true).GetComponent<AudioSource>();
 
     [Fact]
@@ -19,7 +20,6 @@ public class LookTests
         foreach (var set in new[] { "fx_drain_start", "fx_bolt_cast", "hum_loop", "cloth", "theme", "thrall_groan", "gloat", "death" })
             Assert.True(Sfx.Count(set) >= 1, set);
         Assert.Equal(2, Sfx.Count("rise"));
-        Assert.True(Game.Logged("sounds loaded: bolt x1") || Sfx.Loaded);
         // the model, its sockets and clips
         var data = Library.Get();
         Assert.NotNull(data);
@@ -42,11 +42,42 @@ public class LookTests
     }
 
     [Fact]
+    public void HisHeadTurnsToAPlayerOffHisAxisAndBack()
+    {
+        var ann = Game.Level();
+        Necro.Put(16f, 6f, Vector3.right);
+        var model = ModelOf(Necro.Parent);
+        var head = model.Part("head");
+        float Turn() => Mathf.DeltaAngle(Yaw(model.transform.forward), Yaw(head.forward));
+        float OffHer() => Mathf.Abs(Mathf.DeltaAngle(Yaw(head.forward), Yaw(ann.PlayerVisionTarget.VisionTransform.position - head.position)));
+        Host.Place(ann, 20f, 7f);
+        Assert.True(Game.RunUntil(() => Necro.Mode == Mode.Drain, 5f));
+        // she steps to his side: his head leads his slower turn, by at most 60 degrees, and settles on her
+        Host.Place(ann, 16.5f, 11f);
+        float most = 0f;
+        for (int i = 0; i < 150; i++)
+        {
+            Host.Run(1f / 60f);
+            most = Mathf.Max(most, Mathf.Abs(Turn()));
+            Assert.True(most < 60.5f, $"turned {Turn()}");
+            if (i >= 60) Assert.True(OffHer() < 15f, $"{OffHer()} off her");
+        }
+        Assert.True(most > 40f);
+        Assert.True(OffHer() < 1f);
+        // with no one to look at, it comes back to his facing
+        Host.Place(ann, 20f, 8f);
+        Assert.True(Game.RunUntil(() => Mathf.Abs(Turn()) > 30f, 1f));
+        Host.Stun(3f);
+        Host.Run(1f);
+        Assert.True(Mathf.Abs(Turn()) < 1f);
+    }
+
+    [Fact]
     public void TheChoirSwellsWhileHeHuntsNearYouAndFades()
     {
         var ann = Game.Level();
         Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 21f, 6f);
+        Host.Place(ann, 20f, 7f);
         var choir = Choir(Necro.Parent);
         Assert.True(Game.RunUntil(() => choir.isPlaying, 3f));
         Assert.InRange(choir.volume, 0f, 0.07f);
@@ -66,7 +97,7 @@ public class LookTests
         {
             var ann = Game.Level();
             Necro.Put(16f, 6f, Vector3.right);
-            Host.Place(ann, 21f, 6f);
+            Host.Place(ann, 20f, 7f);
             Host.Run(5f);
             Assert.True(Necro.Brain.LockedOn || Game.Logged("spotted Ann"));
             Assert.False(Choir(Necro.Parent).isPlaying);

@@ -51,6 +51,10 @@ public class RaiseTests
         Assert.NotNull(thrall);
         Assert.True(Vector3.Distance(thrall.Enemy.transform.position, bob.transform.position) < 2f);
         Assert.True(Game.Logged("wearing Bob's body"));
+        // in his colour, not Ann's
+        Color BodyOf(Component c) => c.GetComponentsInChildren<Renderer>(true).First(r => r.sharedMaterial.name.StartsWith("mesh_body_top")).sharedMaterial.GetColor("_AlbedoColor");
+        Assert.Equal(BodyOf(bob), BodyOf(thrall));
+        Assert.NotEqual(BodyOf(Host.Player("Ann")), BodyOf(thrall));
         Host.Run(4f);
         Assert.Equal(lamp.originalIntensity, lamp.lightComponent.intensity, 2);
     }

@@ -234,6 +234,10 @@ public static class Host
         var avatar = go.GetComponent<PlayerAvatar>();
         MakeHead(avatar);
         avatar.playerAvatarVisuals.playerCosmetics.colorsEquipped = Enumerable.Repeat(Players.Count % MetaManager.instance.colors.Count, 8).ToArray();
+        // as the game does, the body shows in the equipped colour
+        var tone = MetaManager.instance.colors[avatar.playerAvatarVisuals.playerCosmetics.colorsEquipped[7]].color;
+        foreach (var part in go.GetComponentsInChildren<PlayerMaterial>(true))
+            if (part.tintable) part.GetComponent<Renderer>().sharedMaterial.SetColor(part.tintType == PlayerMaterial.TintType.Base ? "_AlbedoColor" : "_EmissionColor", tone);
         avatar.isLocal = Players.Count == 0;
         if (avatar.isLocal)
         {
@@ -439,15 +443,18 @@ public static class Host
             (tints.Count > 0 ? " screen " + string.Join("+", tints) : "") + (graded ? $" tint {filter}" : "");
     }
 
+    static string BodyColour(Component c) =>
+        c.GetComponentsInChildren<Renderer>(true).Select(r => r.sharedMaterial).FirstOrDefault(m => m && m.HasProperty("_AlbedoColor")) is { } m ? $" body {m.GetColor("_AlbedoColor")}" : "";
+
     public static string Status()
     {
         var s = new StringBuilder();
         var ci = CultureInfo.InvariantCulture;
         s.Append(ci, $"t={Time.time:0.00} level {(RunManager.instance ? RunManager.instance.levelsCompleted + 1 : 0)} {(SemiFunc.IsMultiplayer() ? "multiplayer" : "single player")}\n");
         foreach (var p in Players.Where(p => p))
-            s.Append(ci, $"  player {p.playerName} at {p.transform.position} health {p.playerHealth.health}{(p.deadSet ? " DEAD" : "")}{(p.isTumbling ? " tumbling" : "")}{(p.isLocal ? Local() : "")}\n");
+            s.Append(ci, $"  player {p.playerName} at {p.transform.position} health {p.playerHealth.health}{(p.deadSet ? " DEAD" : "")}{(p.isTumbling ? " tumbling" : "")}{BodyColour(p)}{(p.isLocal ? Local() : "")}\n");
         foreach (var e in EnemyDirector.instance.enemiesSpawned.Where(e => e))
-            s.Append(ci, $"  enemy {e.enemyName} {(e.Spawned ? "spawned" : "despawned")} at {e.Enemy.transform.position} health {e.Enemy.Health.healthCurrent}/{e.Enemy.Health.health} state {e.Enemy.CurrentState}{(e.Enemy.IsStunned() ? " stunned" : "")}\n");
+            s.Append(ci, $"  enemy {e.enemyName} {(e.Spawned ? "spawned" : "despawned")} at {e.Enemy.transform.position} health {e.Enemy.Health.healthCurrent}/{e.Enemy.Health.health} state {e.Enemy.CurrentState}{(e.Enemy.IsStunned() ? " stunned" : "")}{BodyColour(e)}\n");
         foreach (var p in Players.Where(p => p && p.playerDeathHead && p.playerDeathHead.triggered))
         {
             var head = p.playerDeathHead;

@@ -28,15 +28,8 @@ public class LevelGenerator : MonoBehaviour
 
 public class CameraShake : MonoBehaviour
 {
-    /// <summary>Every shake asked for: strength and time.</summary>
-    public readonly List<(float strength, float time)> Shakes = new();
-    public void Shake(float strength, float time) => Shakes.Add((strength, time));
-    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time)
-    {
-        var me = PlayerAvatar.instance;
-        float d = me ? Vector3.Distance(me.transform.position, position) : 0f;
-        if (d <= distanceMax) Shakes.Add((strength * (d <= distanceMin ? 1f : 1f - Mathf.InverseLerp(distanceMin, distanceMax, d)), time));
-    }
+    public void Shake(float strength, float time) { }
+    public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time) { }
 }
 
 public class GameDirector : MonoBehaviour

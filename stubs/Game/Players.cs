@@ -23,8 +23,6 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerDeathHead playerDeathHead;
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PhotonView photonView => GetComponent<PhotonView>();
-    /// <summary>How many times this player died (the host's own count).</summary>
-    public int deaths;
 
     // everyone learns of a death through this RPC; it is what sets deadSet
     [PunRPC]
@@ -34,7 +32,6 @@ public class PlayerAvatar : MonoBehaviour
         if (deadSet) return;
         deadSet = true;
         isDisabled = true;
-        deaths++;
         foreach (var c in GetComponents<Collider>()) c.enabled = false;
         if (physGrabber) physGrabber.ReleaseAll();
         if (playerDeathHead) playerDeathHead.Trigger(PlayerVisionTarget.VisionTransform.position, transform.rotation);
@@ -63,14 +60,11 @@ public class PlayerAvatar : MonoBehaviour
 public class PlayerHealth : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
-    public int health = 100, maxHealth = 100;
-    /// <summary>Who hurt this player last (an enemy index, -1 none).</summary>
-    public int lastEnemyIndex = -1;
+    public int health = 100;
 
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByEnemy = false)
     {
         if (damage <= 0 || playerAvatar.deadSet || playerAvatar.isDisabled) return;
-        lastEnemyIndex = enemyIndex;
         health = Mathf.Max(0, health - damage);
         if (health <= 0) playerAvatar.PlayerDeath(enemyIndex);
     }
@@ -84,8 +78,7 @@ public class PlayerTumble : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
     public PhysGrabObject physGrabObject;
-    public float tumbleUntil, uiDisabledUntil;
-    public Vector3 lastForce, lastTorque;
+    public float tumbleUntil;
 
     public void TumbleRequest(bool isTumbling, bool playerInput)
     {
@@ -94,7 +87,6 @@ public class PlayerTumble : MonoBehaviour
     }
     public void TumbleForce(Vector3 force)
     {
-        lastForce = force;
         if (!playerAvatar.isTumbling) return;
         // the tumbling body is thrown, along the floor
         Vector3 flat = new(force.x, 0f, force.z);
@@ -102,9 +94,9 @@ public class PlayerTumble : MonoBehaviour
         if (UnityEngine.AI.NavMesh.SamplePosition(to, out var hit, 1f, UnityEngine.AI.NavMesh.AllAreas))
             playerAvatar.transform.position = new Vector3(hit.position.x, playerAvatar.transform.position.y, hit.position.z);
     }
-    public void TumbleTorque(Vector3 torque) => lastTorque = torque;
+    public void TumbleTorque(Vector3 torque) { }
     public void TumbleOverrideTime(float time) { if (playerAvatar.isTumbling) tumbleUntil = Time.time + time; }
-    public void OverrideTumbleUIDisable(float time) => uiDisabledUntil = Time.time + time;
+    public void OverrideTumbleUIDisable(float time) { }
 
     void Update() { if (playerAvatar.isTumbling && Time.time >= tumbleUntil) playerAvatar.isTumbling = false; }
 }
@@ -232,7 +224,7 @@ public class PlayerDeathHead : MonoBehaviour
     public PlayerAvatar playerAvatar;
     public PhysGrabObject physGrabObject;
     public bool triggered, overrideSpectated, inExtractionPoint, inTruck;
-    public float overridePositionRotationTimer, legsDisabledUntil;
+    public float overridePositionRotationTimer;
     public Transform overrideTarget;
     public Vector3 overridePosition;
     public Quaternion overrideRotation = Quaternion.identity;
@@ -261,7 +253,7 @@ public class PlayerDeathHead : MonoBehaviour
         overridePositionRotationTimer = time;
     }
     public void OverridePositionRotationReset() { overridePositionRotationTimer = 0f; overrideTarget = null; }
-    public void LegsOverrideDisable(float time) => legsDisabledUntil = Time.time + time;
+    public void LegsOverrideDisable(float time) { }
 
     void Update()
     {

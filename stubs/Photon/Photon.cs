@@ -11,9 +11,7 @@ namespace Photon.Realtime
 {
     public class Player
     {
-        public string NickName;
         public bool IsMasterClient;
-        public bool IsLocal;
     }
 }
 
@@ -29,7 +27,6 @@ namespace Photon.Pun
     {
         public Player Sender;
         public PhotonView photonView;
-        public double SentServerTime;
     }
 
     public interface IPunObservable { void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info); }
@@ -44,7 +41,7 @@ namespace Photon.Pun
 
     public static class PhotonNetwork
     {
-        public static Player LocalPlayer { get; } = new() { NickName = "host", IsMasterClient = true, IsLocal = true };
+        public static Player LocalPlayer { get; } = new() { IsMasterClient = true };
         public static Player MasterClient => LocalPlayer;
         public static bool IsMasterClient => true;
         /// <summary>Every RPC sent: method, target and arguments, for whoever reads them back.</summary>
@@ -70,7 +67,7 @@ namespace Photon.Pun
             args ??= new object[0];
             PhotonNetwork.Sent.Add((methodName, target, args));
             if (target is RpcTarget.Others or RpcTarget.OthersBuffered) return;
-            var info = new PhotonMessageInfo { Sender = PhotonNetwork.MasterClient, photonView = this, SentServerTime = Time.time };
+            var info = new PhotonMessageInfo { Sender = PhotonNetwork.MasterClient, photonView = this };
             bool found = false;
             foreach (var c in gameObject.GetComponents<MonoBehaviour>())
                 foreach (var m in c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)

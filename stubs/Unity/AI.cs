@@ -119,7 +119,7 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public int agentTypeID;
-        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, stoppingDistance, radius = 0.5f, height = 2f, baseOffset;
+        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, stoppingDistance, radius = 0.5f, height = 2f;
         public bool updatePosition = true, updateRotation = true, isStopped;
         public Vector3 velocity { get; private set; }
         Vector3[] corners = new Vector3[0];

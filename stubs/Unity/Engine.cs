@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
@@ -272,7 +271,6 @@ namespace UnityEngine
             while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6f)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 float keep = Time.deltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 FixedStep?.Invoke();
