@@ -77,7 +77,7 @@ public class LookTests
     {
         var ann = Game.Level();
         Necro.Put(16f, 6f, Vector3.right);
-        Host.Place(ann, 20f, 7f);
+        Host.Place(ann, 21f, 6f);
         var choir = Choir(Necro.Parent);
         Assert.True(Game.RunUntil(() => choir.isPlaying, 3f));
         Assert.InRange(choir.volume, 0f, 0.07f);
@@ -97,7 +97,7 @@ public class LookTests
         {
             var ann = Game.Level();
             Necro.Put(16f, 6f, Vector3.right);
-            Host.Place(ann, 20f, 7f);
+            Host.Place(ann, 21f, 6f);
             Host.Run(5f);
             Assert.True(Necro.Brain.LockedOn || Game.Logged("spotted Ann"));
             Assert.False(Choir(Necro.Parent).isPlaying);
