@@ -386,8 +386,8 @@ internal sealed class Body : MonoBehaviour
             // Keeps its world pose as it leaves the physics object, so the body stays where it
             // died.
             corpse.SetParent(null, true);
-            // The corpse takes the current emitting copies to fade; the rebuilt model adds new
-            // copies to the same list.
+            // The corpse takes the current emitting copies to fade; the rebuilt model makes its
+            // own copies.
             corpse.gameObject.AddComponent<Remains>().Init(model, glows.Select(g => g.material).ToList(),
                                                            Plugin.AttackVolume.Value);
             model = null;
@@ -395,7 +395,10 @@ internal sealed class Body : MonoBehaviour
         sequence.Clear();
         timeline.Clear();
         stepEnds = 0f;
-        // A fresh model is built at once so the body can respawn with one in place.
+        // A fresh model is built at once, on fresh copies of the materials, so the body can respawn
+        // with one in place.
+        mine.Clear();
+        glows.Clear();
         BuildModel();
     }
 

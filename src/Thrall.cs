@@ -698,7 +698,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
     }
 
     // ---- dọn ------------------------------------------------------------------
-    private void OnDisable() => Name(null);
+    private void OnDisable() { Name(null); shownView = -2; }
     private void OnDestroy() => all.Remove(this);
 
     // ---- lệnh tới các máy khác -------------------------------------------------

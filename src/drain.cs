@@ -27,7 +27,7 @@ internal sealed class Drain : MonoBehaviour
     private float phaseAt, phaseFor, strength, extend, releaseFrom, vortexSpin, slow = 0.75f;
     private bool connected;
     private LineRenderer core, glow;
-    private Material strandMaterial, glowMaterial, coreMaterial, vortexMaterial, moteMaterial;
+    private Material strandMaterial, glowMaterial, coreMaterial, vortexMaterial, moteMaterial, gatherMaterial;
     private ParticleSystem gather;
     private Light palmLight, chestLight;
     private AudioSource loop;
@@ -90,7 +90,7 @@ internal sealed class Drain : MonoBehaviour
     {
         var host = new GameObject("Gather");
         host.transform.SetParent(transform, false);
-        var system = Fx.Particles(host, Fx.Additive(Fx.SoftTexture, 0.7f));
+        var system = Fx.Particles(host, gatherMaterial = Fx.Additive(Fx.SoftTexture, 0.7f));
         var main = system.main;
         main.loop = true;
         main.startLifetime = new ParticleSystem.MinMaxCurve(0.35f, 0.6f);
@@ -483,7 +483,7 @@ internal sealed class Drain : MonoBehaviour
     private void OnDestroy()
     {
         // The materials are created per instance in Init, so they are destroyed here.
-        foreach (var material in new[] { strandMaterial, glowMaterial, coreMaterial, vortexMaterial, moteMaterial })
+        foreach (var material in new[] { strandMaterial, glowMaterial, coreMaterial, vortexMaterial, moteMaterial, gatherMaterial })
             if (material) Destroy(material);
     }
 }

@@ -309,9 +309,11 @@ public class SweepAndHurtTests
         Host.Run(0.1f);
         Assert.True(Game.Logged("killed"));
         Assert.False(necro.Spawned);
-        Assert.Contains(Object.FindObjectsOfType<Remains>(), r => r);
+        var corpse = Object.FindObjectsOfType<Remains>().Single(r => r).GetComponent<Model>().Skin.sharedMaterials;
         Assert.True(Game.RunUntil(() => necro.Spawned, 61f));
         Assert.True(Game.Logged("back again, #2 this level"));
+        // the new body wears its own copies, not the fading corpse's
+        Assert.Empty(necro.GetComponentInChildren<Model>().Skin.sharedMaterials.Intersect(corpse));
     }
 
     [Fact]
