@@ -524,10 +524,10 @@ internal sealed class Body : MonoBehaviour
 
     private void Sounds(float dt, bool stunned)
     {
-        var hunting = Mathf.Clamp01(Speed / 1.5f);
+        var moving = Mathf.Clamp01(Speed / 1.5f);
         // The hum is quiet while stunned and swells from a third to full as the body moves up to
         // 1.5 units per second.
-        var humVolume = Down ? 0f : Plugin.HumVolume.Value * (stunned ? 0.15f : 0.33f + 0.67f * hunting);
+        var humVolume = Down ? 0f : Plugin.HumVolume.Value * (stunned ? 0.15f : 0.33f + 0.67f * moving);
         Sfx.Loop(hum, "hum_loop", humVolume, 0.4f);
         if (!Down && Speed > 0.3f && Time.time >= nextCloth)
         {

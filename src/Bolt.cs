@@ -23,7 +23,7 @@ internal sealed class Bolt : MonoBehaviour
     private static Texture2D skull;
 
     private Brain owner;
-    private Transform self;
+    private Transform necro;
     private PlayerAvatar target;
     private Vector3 dir;
     private float speed;
@@ -48,7 +48,7 @@ internal sealed class Bolt : MonoBehaviour
 
         var bolt = go.AddComponent<Bolt>();
         bolt.owner = brain;
-        bolt.self = necro;
+        bolt.necro = necro;
         bolt.id = id;
         bolt.target = target;
         // A near-zero direction has no usable normal, so the bolt flies along world forward
@@ -306,7 +306,7 @@ internal sealed class Bolt : MonoBehaviour
     // This bolt's own necromancer, on any of its parts.
     private bool Mine(Transform t)
     {
-        if (self && t.IsChildOf(self)) return true;
+        if (necro && t.IsChildOf(necro)) return true;
 
         // Covers parts of the enemy that are not parented under the necromancer's transform.
         var body = t.GetComponentInParent<EnemyRigidbody>();

@@ -230,10 +230,10 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
         if (!c) return;
 
         // A head someone is holding counts as a hit on whoever holds it.
-        var hinge = c.GetComponentInParent<PhysGrabObject>();
+        var grabbed = c.GetComponentInParent<PhysGrabObject>();
         // A held head passes the bolt to the first of its holders still in play.
-        if (hinge && hinge.playerGrabbing.Count > 0 && hinge.GetComponent<PlayerDeathHead>())
-            foreach (var grab in hinge.playerGrabbing)
+        if (grabbed && grabbed.playerGrabbing.Count > 0 && grabbed.GetComponent<PlayerDeathHead>())
+            foreach (var grab in grabbed.playerGrabbing)
                 if (grab && grab.playerAvatar && !grab.playerAvatar.isDisabled)
                 {
                     BoltHitPlayer(grab.playerAvatar, at, dir);

@@ -277,12 +277,12 @@ internal sealed class Crown : MonoBehaviour {
     var tug = this.state == HeadState.Tug;
     var held = this.state == HeadState.On;
     var live = this.head && (pull || tug || held);
-    var therope = live && pull && this.spin;  // the leaping flight only: a put-back (Tug) or a head at rest (On) shows neither strands nor souls
+    var rope = live && pull && this.spin;  // the leaping flight only: a put-back (Tug) or a head at rest (On) shows neither strands nor souls
     // Each flag is compared before it is set, so nothing is touched on frames where it stays the
     // same.
-    foreach (var strand in this.strands) if (strand.enabled != therope) strand.enabled = therope;
+    foreach (var strand in this.strands) if (strand.enabled != rope) strand.enabled = rope;
     foreach (var thread in this.threads) if (thread.enabled != (live && tug)) thread.enabled = live && tug;
-    foreach (var soul in this.souls) if (soul.gameObject.activeSelf != therope) soul.gameObject.SetActive(therope);
+    foreach (var soul in this.souls) if (soul.gameObject.activeSelf != rope) soul.gameObject.SetActive(rope);
     var lit = live && (pull || tug);
     if (this.glow.gameObject.activeSelf != lit) {
       this.glow.gameObject.SetActive(lit);
@@ -302,7 +302,7 @@ internal sealed class Crown : MonoBehaviour {
     if (pull || held) head = this.follow.TransformPoint(this.head.physGrabObject.midPointOffset);
     // The hum rides along with the head.
     this.hum.transform.position = head;
-    if (therope) {
+    if (rope) {
       var t = Mathf.Clamp01((Time.time - this.since) / this.seconds);
       Helix(this.strands, neck, head, 0.16f * (1f - 0.6f * t), 9f, 0.045f * (1f - 0.4f * t));
       Fx.SetTint(this.strandMaterial, Fx.Fel, 1.4f * intensity * flicker);

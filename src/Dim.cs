@@ -69,15 +69,15 @@ internal static class Dim
             foreach ((Vector3 at, float strength) in sources.Values)
             {
                 // Full effect within 8 m, none beyond 15 m; at 11.5 m a lamp is half affected.
-                float known = Mathf.Clamp01((Far - Vector3.Distance(lamp.transform.position, at)) / (Far - Near));
-                if (known <= 0f) continue;
+                float affected = Mathf.Clamp01((Far - Vector3.Distance(lamp.transform.position, at)) / (Far - Near));
+                if (affected <= 0f) continue;
 
                 if (jolt || !flicker.ContainsKey(lamp))
                     flicker[lamp] = Random.value < 0.25f * strength ? Random.Range(0.25f, 0.8f) : 1f;
 
                 // Several workings multiply: two at full strength and depth leave 0.35 * 0.35 of
                 // the light, before flicker.
-                mul *= (1f - Depth * depth * strength * known) * Mathf.Lerp(1f, flicker[lamp], depth * known);
+                mul *= (1f - Depth * depth * strength * affected) * Mathf.Lerp(1f, flicker[lamp], depth * affected);
             }
 
             // Lamps left practically unchanged are not recorded, so Restore doesn't touch them.

@@ -50,10 +50,10 @@ internal static class Heads
         if (grabbers.Count == 0) return false;
         // With no recent release, or a release at least a second ago, any grabber counts as
         // holding the head.
-        if (!knocked.TryGetValue(h, out var k2) || Time.time - k2.when >= 1f) return true;
+        if (!knocked.TryGetValue(h, out var release) || Time.time - release.when >= 1f) return true;
         // Within that second, only a grabber other than the one that let go counts, so the
         // releasing hands do not keep the head held.
-        foreach (PhysGrabber g in grabbers) if (g && g != k2.hands) return true;
+        foreach (PhysGrabber g in grabbers) if (g && g != release.hands) return true;
         return false;
     }
 

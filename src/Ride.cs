@@ -42,8 +42,8 @@ namespace CysaVel
             level = Mathf.MoveTowards(level, Time.time < looseUntil ? 0f : 1f, dt * 2.5f);
 
             Vector3 target = rigid.position;
-            Quaternion uprightRotation = rigid.rotation;
-            float turning = uprightRotation.eulerAngles.y;
+            Quaternion rotation = rigid.rotation;
+            float turning = rotation.eulerAngles.y;
 
             // The smoothing restarts on the first call and on a frame with no time step. It also
             // restarts on a jump longer than 1.5 m, such as a teleport, so the model snaps there
@@ -64,7 +64,7 @@ namespace CysaVel
 
             // Only yaw is smoothed. Pitch and roll come straight from the rigidbody, in proportion
             // to how loose the model is.
-            Quaternion lag = Quaternion.Slerp(uprightRotation, Quaternion.Euler(0f, yaw, 0f), level);
+            Quaternion lag = Quaternion.Slerp(rotation, Quaternion.Euler(0f, yaw, 0f), level);
             Vector3 placed = Vector3.Lerp(target, position, level);
             // The drop is applied along the blended rotation's up axis, so a tilted model is
             // lowered along its own axis, not straight down.

@@ -86,13 +86,13 @@ internal static class Sfx
                     continue;
                 }
                 AudioClip clip = DownloadHandlerAudioClip.GetContent(request);
-                string baked = Path.GetFileNameWithoutExtension(name);
-                clip.name = "Necromancer " + baked;
-                int underscore = baked.LastIndexOf('_');
+                string stem = Path.GetFileNameWithoutExtension(name);
+                clip.name = "Necromancer " + stem;
+                int underscore = stem.LastIndexOf('_');
                 // Only a numeric suffix after a non-leading underscore marks a variant:
                 // "vox_scream_3" joins "vox_scream", while "fx_drain_end" stays its own set.
-                string set = underscore > 0 && int.TryParse(baked.Substring(underscore + 1), out _)
-                    ? baked.Substring(0, underscore) : baked;
+                string set = underscore > 0 && int.TryParse(stem.Substring(underscore + 1), out _)
+                    ? stem.Substring(0, underscore) : stem;
                 if (!sets.TryGetValue(set, out List<AudioClip> clips)) sets[set] = clips = new();
                 clips.Add(clip);
             }

@@ -158,19 +158,19 @@ internal static class Shell
 
         // ---- his weight, taken from a heavier enemy
         var body = rigidbody.GetComponent<EnemyRigidbody>();
-        var weightClone = weight ? weight.GetComponentInChildren<EnemyRigidbody>(true) : null;
-        var weightSpawn = weight ? weight.GetComponentInChildren<Enemy>(true) : null;
+        var weightBody = weight ? weight.GetComponentInChildren<EnemyRigidbody>(true) : null;
+        var weightEnemy = weight ? weight.GetComponentInChildren<Enemy>(true) : null;
         // Grab values and mass come from the heavier enemy only when one was found; otherwise the
         // Mentalist's values stay.
-        if (weightClone)
+        if (weightBody)
         {
-            body.grabForceNeeded = weightClone.grabForceNeeded;
-            body.grabTimeNeeded = weightClone.grabTimeNeeded;
-            body.grabStrengthTime = weightClone.grabStrengthTime;
-            body.grabTimeMax = weightClone.grabTimeMax;
-            rigidbody.GetComponent<Rigidbody>().mass = weightClone.GetComponent<Rigidbody>().mass;
+            body.grabForceNeeded = weightBody.grabForceNeeded;
+            body.grabTimeNeeded = weightBody.grabTimeNeeded;
+            body.grabStrengthTime = weightBody.grabStrengthTime;
+            body.grabTimeMax = weightBody.grabTimeMax;
+            rigidbody.GetComponent<Rigidbody>().mass = weightBody.GetComponent<Rigidbody>().mass;
         }
-        if (weightSpawn) { enemyScript.Type = weightSpawn.Type; }
+        if (weightEnemy) { enemyScript.Type = weightEnemy.Type; }
         body.grabStun = isThrall;
         body.grabOverride = false;
         body.positionSpeedIdle = body.positionSpeedChase = isThrall ? 10f : 12f;

@@ -161,9 +161,9 @@ internal sealed class Sight(Transform owner, System.Func<float> range)
             if (!player || holding.Contains(player) || Vector3.Dot(forward, toProp.normalized) < HeldDot) { continue; }
             bool walled = false;
             // Anything other than the prop itself between the eyes and the prop hides it.
-            foreach (var hopup in Physics.RaycastAll(eyes, toProp, toProp.magnitude, mask, QueryTriggerInteraction.Ignore))
+            foreach (var between in Physics.RaycastAll(eyes, toProp, toProp.magnitude, mask, QueryTriggerInteraction.Ignore))
             {
-                if (!Ignored(hopup.transform) && hopup.transform.GetComponentInParent<PhysGrabObject>() != prop) { walled = true; break; }
+                if (!Ignored(between.transform) && between.transform.GetComponentInParent<PhysGrabObject>() != prop) { walled = true; break; }
             }
             if (!walled) { holding.Add(player); }
         }

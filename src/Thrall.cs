@@ -678,14 +678,14 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
 
     private void Turn()
     {
-        Vector3 ride = Brain.Flat(enemy.NavMeshAgent.AgentVelocity);
+        Vector3 velocity = Brain.Flat(enemy.NavMeshAgent.AgentVelocity);
         // While rising, swiping or standing in a search it keeps its set facing instead of turning
         // to the agent's drift.
         bool still = mode is ThrallMode.Rise or ThrallMode.Swipe
             || (mode == ThrallMode.Search && speed <= 0f);
 
-        if (!still && ride.sqrMagnitude > 0.04f)
-            facing = Quaternion.LookRotation(ride);
+        if (!still && velocity.sqrMagnitude > 0.04f)
+            facing = Quaternion.LookRotation(velocity);
         else if (mode == ThrallMode.Chase && target)
         {
             Vector3 gap = Brain.Flat(target.transform.position - transform.position);

@@ -152,9 +152,8 @@ namespace CysaVel
             if (Pressed(keyboard, Plugin.StunKey.Value)) Brain.DebugStun();
             if (Pressed(keyboard, Plugin.KillKey.Value)) Brain.DebugKill();
 
-            // the way out of the dungeon, from wherever you are right now: within five metres while that
-            // still finds a floor for it, back to where you are if it would have to be placed somewhere you
-            // could not walk
+            // the portal, cast beside him: if he isn't in the level, he spawns five metres ahead of you
+            // while that still finds a floor, back where you are if it would be somewhere you could not walk
             if (Pressed(keyboard, Plugin.PortalKey.Value))
             {
                 Vector3 ahead = me.transform.position + Brain.Flat(me.transform.forward).normalized * 5f;
@@ -164,16 +163,16 @@ namespace CysaVel
                 Brain.DebugPortal(ahead, me.transform.position);
             }
 
-            // the ritual place: the column just ahead, the circle on the floor beyond it
+            // the ritual: its spot just ahead, and his spawn spot on the floor beyond it
             if (Pressed(keyboard, Plugin.RitualKey.Value))
             {
-                Vector3 column = me.transform.position + Brain.Flat(me.transform.forward).normalized * 3f;
-                if (!Nav.Sample(column, 2f, out column)) Nav.Sample(me.transform.position, 2f, out column);
-                // the circle lies 4 m further along the line from the player through the column. A
-                // column 3 m ahead puts it about 7 m ahead.
-                Vector3 circle = column + Brain.Flat(column - me.transform.position).normalized * 4f;
-                if (!Nav.Sample(circle, 3f, out circle)) circle = column;
-                Brain.DebugRitual(column, circle);
+                Vector3 spot = me.transform.position + Brain.Flat(me.transform.forward).normalized * 3f;
+                if (!Nav.Sample(spot, 2f, out spot)) Nav.Sample(me.transform.position, 2f, out spot);
+                // his spawn spot lies 4 m further along the line from the player through the spot. A
+                // spot 3 m ahead puts it about 7 m ahead.
+                Vector3 spawnAt = spot + Brain.Flat(spot - me.transform.position).normalized * 4f;
+                if (!Nav.Sample(spawnAt, 3f, out spawnAt)) spawnAt = spot;
+                Brain.DebugRitual(spot, spawnAt);
             }
         }
 
