@@ -39,10 +39,10 @@ internal sealed class Drain : MonoBehaviour
     {
         body = b;
         Fx.Init();
-        strandMaterial = Fx.Additive(Fx.StrandTexture, Pitch);
+        strandMaterial = Fx.Additive(Fx.StrandTexture, 0.6f);
         glowMaterial = Fx.Additive(Fx.StrandTexture, 0.4f);
         coreMaterial = Fx.Additive(Fx.StrandTexture, 0.9f);
-        vortexMaterial = Fx.Additive(Fx.StrandTexture, Pitch);
+        vortexMaterial = Fx.Additive(Fx.StrandTexture, 0.6f);
         moteMaterial = Fx.Additive(Fx.SoftTexture, 0.8f);
         glow = Line("Glow", glowMaterial, CorePoints);
         core = Line("Core", coreMaterial, CorePoints);
@@ -202,7 +202,7 @@ internal sealed class Drain : MonoBehaviour
         chestLight.transform.position = b;
         // A Glow setting at or below 0.2 still leaves the effect visible.
         var bright = Mathf.Max(0.2f, Plugin.Glow.Value);
-        var flick = 0.85f + 0.15f * Mathf.PerlinNoise(Time.time * Spin, 0.5f);
+        var flick = 0.85f + 0.15f * Mathf.PerlinNoise(Time.time * 11f, 0.5f);
         if (phase == DrainPhase.WindUp)
         {
             var u = Mathf.Clamp01(time / phaseFor);
@@ -222,7 +222,7 @@ internal sealed class Drain : MonoBehaviour
                 {
                     connected = true;
                     Fx.Flash(b, 0.45f, 1.5f * bright, 0.2f, Fx.Fel);
-                    Fx.Burst(b, a - b, Motes, 2f, Fx.Fel,
+                    Fx.Burst(b, a - b, 14, 2f, Fx.Fel,
                         Color.Lerp(Fx.Fel, Color.white, 0.5f), 0f, 0.04f, 0.45f);
                 }
             }
@@ -264,12 +264,12 @@ internal sealed class Drain : MonoBehaviour
     {
         Frame(b - a, out var along, out var side, out var up);
         vortexSpin += dt * Mathf.Lerp(5f, 18f, k);
-        // The arcs tighten from 0.34 to the GripSeconds value as wind-up completes, shrinking
-        // faster near the end because of k².
-        var reach = Mathf.Lerp(0.34f, GripSeconds, k * k);
+        // The arcs tighten from 0.34 to 0.12 as wind-up completes, shrinking faster near the end
+        // because of k².
+        var reach = Mathf.Lerp(0.34f, 0.12f, k * k);
         for (var i = 0; i < Arcs; i++)
         {
-            var turn = i * Mathf.PI * 2f / 3f + vortexSpin;
+            var turn = i * Mathf.PI * 2f / Arcs + vortexSpin;
             // The three arcs start offset along the axis by -0.08, 0 and +0.08, then merge into
             // one plane as k reaches 1.
             var away = 0.08f * (i - 1) * (1f - k);
@@ -283,7 +283,7 @@ internal sealed class Drain : MonoBehaviour
 
             arcs[i].enabled = true;
             arcs[i].SetPositions(arcPath);
-            arcs[i].widthMultiplier = 0.05f * (Pitch + 0.4f * k);
+            arcs[i].widthMultiplier = 0.05f * (0.6f + 0.4f * k);
         }
 
         Fx.SetTint(vortexMaterial, Fx.Fel, (0.5f + 1f * k) * bright);
@@ -346,7 +346,7 @@ internal sealed class Drain : MonoBehaviour
                 var radius = Radius(u, length, reached, out var wring);
                 var angle = u * turns * Mathf.PI * 2f + t * Spin + turn + wring * Mathf.PI * 2.5f;
                 radius *= (strand % 2 == 0 ? 1f : 0.7f)
-                    * (0.85f + 0.15f * Mathf.Sin(t * BulgeSpin + strand + u * 7f));
+                    * (0.85f + 0.15f * Mathf.Sin(t * 13f + strand + u * 7f));
                 path[i] = a + axis * u
                     + (side * Mathf.Cos(angle) + up * Mathf.Sin(angle)) * radius;
             }
@@ -370,9 +370,8 @@ internal sealed class Drain : MonoBehaviour
         {
             var at = i / (Bulges - 1f);
             var wave = 0.5f + 0.5f * Mathf.Sin(at * extend * length * Mathf.PI * 2f / BulgeSpacing + t * BulgeSpin);
-            // The sixth power keeps most of the curve near 1 with short sharp peaks up to 1 +
-            // Pitch = 1.6.
-            bulgeKeys[i] = new Keyframe(at, 1f + Pitch * wave * wave * wave * wave * wave * wave);
+            // The sixth power keeps most of the curve near 1 with short sharp peaks up to 1.6.
+            bulgeKeys[i] = new Keyframe(at, 1f + 0.6f * wave * wave * wave * wave * wave * wave);
         }
         bulge.keys = bulgeKeys;
         core.widthCurve = bulge;
@@ -381,7 +380,7 @@ internal sealed class Drain : MonoBehaviour
         glow.widthMultiplier = 0.22f * s * flick;
         Fx.SetTint(strandMaterial, Fx.Fel, 1.3f * s * flick);
         Fx.SetTint(glowMaterial, Fx.Fel, 0.5f * s);
-        Fx.SetTint(coreMaterial, Color.Lerp(Fx.Fel, Color.white, Pitch), 1.5f * s);
+        Fx.SetTint(coreMaterial, Color.Lerp(Fx.Fel, Color.white, 0.6f), 1.5f * s);
         for (var i = 0; i < Motes; i++) // souls flow from the victim to the palm,
         {                               // hidden past the beam's current reach
             // Each mote advances about 3.5 world units per second; longer beams do not speed them
@@ -398,7 +397,7 @@ internal sealed class Drain : MonoBehaviour
                 * (u <= extend ? (0.06f + 0.04f * Mathf.Sin(i * 3.1f + t * 6f)) * s : 0f);
         }
 
-        Fx.SetTint(moteMaterial, Color.Lerp(Fx.Fel, Color.white, 0.4f), BulgeSpacing * s);
+        Fx.SetTint(moteMaterial, Color.Lerp(Fx.Fel, Color.white, 0.4f), 1.2f * s);
     }
 
     private void Show(float s)

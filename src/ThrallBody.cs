@@ -73,7 +73,7 @@ internal sealed class ThrallBody : MonoBehaviour
         body.voice.minDistance = 3f;
         body.feet = Sfx.Source(host, 12f, false);
         body.feet.minDistance = 1.5f;
-        body.fx = Sfx.Source(host, 18f, false, Vector3.up * RiseSeconds);
+        body.fx = Sfx.Source(host, 18f, false, Vector3.up * 0.9f);
         body.fx.minDistance = 3f;
         body.lastPosition = host.transform.position;
         body.Crown = host.AddComponent<Crown>();
@@ -516,7 +516,7 @@ internal sealed class ThrallBody : MonoBehaviour
         var stunned = Stunned;
         var sn = Mathf.Sin(phase);
         var cs = Mathf.Cos(phase);
-        var drift = Mathf.Sin(time * RiseSeconds);
+        var drift = Mathf.Sin(time * 0.9f);
         // How far the rise has gone: the body is lifted up from below the floor.
         var rise = Mathf.Clamp01((Time.time - riseStarted) / RiseSeconds);
         var kneel = 1 - rise;
@@ -599,7 +599,7 @@ internal sealed class ThrallBody : MonoBehaviour
         // clamp of 1.
         var amount = Mathf.Clamp01(Mathf.Max(
             Plugin.ThrallTinge.Value * (0.85f + 0.15f * heart),
-            flash * RiseSeconds));
+            flash * 0.9f));
         foreach (var m in materials)
             if (m.HasProperty(Overlay))
             {
