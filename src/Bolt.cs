@@ -141,12 +141,11 @@ internal sealed class Bolt : MonoBehaviour
         if (skull) return skull;
 
         const int size = 64;
-        var tex = new Texture2D(size, size, TextureFormat.RGBA32, true)
+        skull = new Texture2D(size, size, TextureFormat.RGBA32, true)
         {
             wrapMode = TextureWrapMode.Clamp,
             name = "Necromancer skull",
         };
-        skull = tex;
 
         for (var y = 0; y < size; y++)
         {

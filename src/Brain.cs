@@ -24,7 +24,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
 
     /// His health as everyone else sees it, 0-255 (see OnPhotonSerializeView).
     byte healthShare = 255;
-    readonly System.Collections.Generic.HashSet<Enemy> hitEnemies = new();
+    readonly HashSet<Enemy> hitEnemies = new();
 
     static float BoltRelease => Clips.Event("bolt", "release", 0.55f);
     static float SweepHit => Clips.Event("sweep", "hit", 0.45f);
@@ -113,8 +113,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
         drainOwed = 0f;
         drainShook = false;
         drainHealth = enemy.Health.healthCurrent;
-        float seconds = Mathf.Max(0.2f, Plugin.DrainSeconds.Value);
-        SendDrain(victim, DrainPhase.Hold, seconds);
+        SendDrain(victim, DrainPhase.Hold, Mathf.Max(0.2f, Plugin.DrainSeconds.Value));
         Log($"draining {victim.playerName}");
     }
 
@@ -332,7 +331,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     void Shove(Vector3 at, Vector3 dir, float force, float radius)
     {
         if (force <= 0f) return;
-        var done = new System.Collections.Generic.HashSet<PhysGrabObject>();
+        var done = new HashSet<PhysGrabObject>();
         foreach (var c in Physics.OverlapSphere(at, radius, SemiFunc.LayerMaskGetPhysGrabObject(), QueryTriggerInteraction.Ignore))
         {
             var grabbable = c.GetComponentInParent<PhysGrabObject>();
@@ -888,7 +887,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     void SendDrain(PlayerAvatar p, DrainPhase phase, float seconds)
     {
         if (SemiFunc.IsMultiplayer())
-            view.RPC(nameof(DrainRPC), RpcTarget.All, p ? p.photonView.ViewID : -1, (byte)phase, seconds, (float)Slow);
+            view.RPC(nameof(DrainRPC), RpcTarget.All, p ? p.photonView.ViewID : -1, (byte)phase, seconds, Slow);
         else PlayDrain(p, phase, seconds, Slow);
     }
 
@@ -1017,7 +1016,7 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
     {
         if (!SemiFunc.MasterOnlyRPC(info)) return;
         // The thrall's own instance on this client.
-        var thrall = (Photon.Pun.PhotonView.Find(thrallView) is { } v) ? v.GetComponentInChildren<Thrall>(true) : null;
+        var thrall = PhotonView.Find(thrallView) is { } v ? v.GetComponentInChildren<Thrall>(true) : null;
         var who = player >= 0 ? SemiFunc.PlayerAvatarGetFromPhotonID(player) : null;
         if (thrall) thrall.Raised(who, colour, spot);
         else Plugin.Log.LogWarning($"raise: no thrall with view {thrallView} here");

@@ -264,7 +264,6 @@ internal sealed class Crown : MonoBehaviour {
     // Twice: the mesh takes its own copy to hang the model from, so it has to go where the head goes.
     this.head.OverridePositionRotation(this.follow, this.follow.position, this.follow.rotation, 0.1f);
     if (this.head.meshParent) this.head.meshParent.transform.SetPositionAndRotation(this.follow.position, this.follow.rotation);
-    // Only the host sets the physics object kinematic.
     this.head.LegsOverrideDisable(0.2f);
     // Only the host sets the physics object kinematic.
     if (Net.IsHost) this.head.physGrabObject.OverrideKinematic(0.2f);
@@ -424,7 +423,6 @@ internal static class DeathPatch {
     // Passed on only on the host, only for a non-negative enemy index, and only when this call
     // changed the player from alive to dead.
     if (__state || !__instance || !__instance.deadSet || enemyIndex < 0 || !Net.IsHost) return;
-    var player = __instance;
-    Safe.Run("kill", () => Brain.PlayerDied(player, enemyIndex));
+    Safe.Run("kill", () => Brain.PlayerDied(__instance, enemyIndex));
   }
 }

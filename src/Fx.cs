@@ -48,11 +48,11 @@ internal static class Fx
         // setup is skipped. Every builder calls Init, so repeated calls are expected.
         if (SoftTexture)
             return;
-        /// Resolve the glow shaders by name, falling back to the shaders already loaded in memory.
+        // Resolve the glow shaders by name, falling back to the shaders already loaded in memory.
         Shader[] loaded = Resources.FindObjectsOfTypeAll<Shader>();
         additive = Find("Legacy Shaders/Particles/Additive", loaded)
             ?? Find("Mobile/Particles/Additive", loaded);
-        /// The standard particle shader is only wanted when no legacy additive shader exists.
+        // The standard particle shader is only wanted when no legacy additive shader exists.
         standardParticles = additive ? null : Find("Particles/Standard Unlit", loaded);
         // Last resort for the additive shader. Additive and SetTint check for the
         // "Sprites/Default" name to write the material colour instead of _TintColor.
@@ -68,8 +68,8 @@ internal static class Fx
             Mathf.Clamp01((1 - d) * 3f) * (0.85f + 0.15f * Mathf.Sin(a * 7f + d * 9f))));
         RuneTexture = Radial("rune", 256, Rune);
 
-        /// Flame rises from a narrow base, so the lookup is a horizontal falloff whose width is a
-        /// function of height: the base tapers in and the tip thins out.
+        // Flame rises from a narrow base, so the lookup is a horizontal falloff whose width is a
+        // function of height: the base tapers in and the tip thins out.
         FlameTexture = new Texture2D(32, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, name = "Necromancer flame" };
         for (int y = 0; y < 64; y++)
             for (int x = 0; x < 32; x++)
@@ -87,7 +87,7 @@ internal static class Fx
             }
         FlameTexture.Apply();
 
-        /// A soft band with a brighter core, falling off along the texture's height.
+        // A soft band with a brighter core, falling off along the texture's height.
         StrandTexture = new Texture2D(8, 32, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, name = "Necromancer strand" };
         for (int x = 0; x < 32; x++)
         {

@@ -183,8 +183,8 @@ internal static class Shell
 
         // The follow target and rigidbody are raised by bodyHeight, and the capsule is centred on
         // them. With a height of 1.85, the Necromancer's column spans 0.15 to 2.0 above the root.
-        controller!.Find("Follow Parent/Follow").localPosition = new Vector3(0, bodyHeight, 0);
-        rigidbody!.localPosition = new Vector3(0, bodyHeight, 0);
+        controller.Find("Follow Parent/Follow").localPosition = new Vector3(0, bodyHeight, 0);
+        rigidbody.localPosition = new Vector3(0, bodyHeight, 0);
 
         var collider = rigidbody.Find("Collider");
         collider.localPosition = Vector3.zero;

@@ -46,7 +46,7 @@ internal sealed class Sight(Transform owner, System.Func<float> range)
         lastCheck = Time.time;
         var targets = World.Targets();
         if (targets.Count == 0) { runs.Clear(); return noticed; }
-        if (mask == 0) { mask = (int)SemiFunc.LayerMaskGetVisionObstruct(); }
+        if (mask == 0) { mask = SemiFunc.LayerMaskGetVisionObstruct(); }
         HeldInView(eyes, forward);
         foreach (var player in targets)
         {
@@ -92,7 +92,7 @@ internal sealed class Sight(Transform owner, System.Func<float> range)
     internal bool Visible(PlayerAvatar player, Vector3 eyes, float range)
     {
         if (!player || !player.PlayerVisionTarget || !player.PlayerVisionTarget.VisionTransform) { return false; }
-        if (mask == 0) { mask = (int)SemiFunc.LayerMaskGetVisionObstruct(); }
+        if (mask == 0) { mask = SemiFunc.LayerMaskGetVisionObstruct(); }
         var toPlayer = player.PlayerVisionTarget.VisionTransform.position - eyes;
         return toPlayer.magnitude <= range && ClearView(player, eyes, toPlayer, range);
     }
@@ -100,7 +100,7 @@ internal sealed class Sight(Transform owner, System.Func<float> range)
     internal bool Reaches(Vector3 from, PlayerAvatar player)
     {
         if (!player) { return false; }
-        if (mask == 0) { mask = (int)SemiFunc.LayerMaskGetVisionObstruct(); }
+        if (mask == 0) { mask = SemiFunc.LayerMaskGetVisionObstruct(); }
         var head = player.PlayerVisionTarget && player.PlayerVisionTarget.VisionTransform ? player.PlayerVisionTarget.VisionTransform.position : Brain.PlayerEyes(player);
         return Open(from, Brain.Chest(player), player) || Open(from, head, player);
     }

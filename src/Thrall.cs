@@ -248,7 +248,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
     {
         if (parent)
             parent.enemyName = player && !string.IsNullOrEmpty(player.playerName)
-                ? "Thrall " + player.playerName : "Necromancer Thrall";
+                ? "Thrall " + player.playerName : Shell.ThrallName;
     }
 
     // ---- cái giờ lên ---------------------------------------------------------
@@ -616,7 +616,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
 
         var done = new HashSet<PhysGrabObject>();
         foreach (Collider c in Physics.OverlapSphere(hand + aim * reach * 0.6f, 0.5f,
-            (int)SemiFunc.LayerMaskGetPhysGrabObject(), QueryTriggerInteraction.Ignore))
+            SemiFunc.LayerMaskGetPhysGrabObject(), QueryTriggerInteraction.Ignore))
         {
             PhysGrabObject o = c.GetComponentInParent<PhysGrabObject>();
             // Each object is pushed once even when several of its colliders overlap; kinematic
@@ -955,7 +955,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
             return;
         }
 
-        tugHeld += UnityEngine.Time.deltaTime;
+        tugHeld += Time.deltaTime;
         float away = Vector3.Distance(h.physGrabObject.centerPoint, body.HeadSeat);
 
         var grab = h.physGrabObject.playerGrabbing.Count > 0 ? h.physGrabObject.playerGrabbing[0] : null;
@@ -987,7 +987,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
         PlayerDeathHead h = Head;
         if (!h || !h.physGrabObject || !h.physGrabObject.rb || h.physGrabObject.rb.isKinematic) return;
 
-        UnityEngine.Rigidbody rb = h.physGrabObject.rb;
+        Rigidbody rb = h.physGrabObject.rb;
         // Gravity is suspended for a short window renewed every physics step, and the spring of 35
         // with damping of 4 pulls the head toward the seat without oscillating much.
         h.physGrabObject.OverrideZeroGravity(0.1f);

@@ -443,13 +443,12 @@ internal sealed class ThrallBody : MonoBehaviour
         // A second call after collapsing, or a call when nothing is worn, does nothing.
         if (!worn || !holder) return;
         Crown.Drop();
-        var metal = holder;
         // Detached with its world pose kept, so the ashes stay where the body stood.
-        metal.SetParent(null, true);
+        holder.SetParent(null, true);
         if (fire) fire.Stop(true, ParticleSystemStopBehavior.StopEmitting);
         if (embers) embers.Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        metal.gameObject.AddComponent<Ashes>().Init(materials.ToList(), fireLight, neck);
-        Sfx.At(metal.position + Vector3.up * 0.8f, "thrall_crumble", Plugin.ThrallVolume.Value, 18f, 1f);
+        holder.gameObject.AddComponent<Ashes>().Init(materials.ToList(), fireLight, neck);
+        Sfx.At(holder.position + Vector3.up * 0.8f, "thrall_crumble", Plugin.ThrallVolume.Value, 18f, 1f);
         // The Ashes now own the materials and the holder. Clearing both here keeps Undress from
         // destroying them.
         materials.Clear();
