@@ -193,9 +193,9 @@ internal sealed class Body : MonoBehaviour
     private static readonly string[] LineSets =
         { "rise", "spot", "idle", "drain", "bolt", "gloat", "laugh", "hurt", "stun", "death" };
 
-    // ------------------------------------------------------ what the drive calls
+    // ------------------------------------------------------ what the brain calls
 
-    /// <summary>Plays a move at the speed its server event decided (Timing).</summary>
+    /// <summary>Plays a move at the speed its server event decided.</summary>
     internal void Play(Cue cue, float value)
     {
         var attack = Plugin.AttackVolume.Value;
@@ -319,7 +319,7 @@ internal sealed class Body : MonoBehaviour
 
     // --------------------------------------------------------------------- voice
 
-    /// <summary>Speaks a line from its host's own list (the drive never picks lines).</summary>
+    /// <summary>Speaks a line from its host's own list (the brain never picks lines).</summary>
     internal void Say(Line line, int index)
     {
         var clip = Sfx.Get(LineSets[(int)line], index);

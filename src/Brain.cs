@@ -428,9 +428,9 @@ internal sealed class Brain : MonoBehaviour, IPunObservable
         Enter(Mode.Appear);
         SendFx(Effect.Appear, transform.position, transform.forward);
         spawns++;
-        string run = debugPending ? "by the debug key" : "naturally";
+        string how = debugPending ? "by the debug key" : "naturally";
         debugPending = false;
-        Log(spawns == 1 ? $"spawned {run}" : $"spawned {run} (back again, #{spawns} this level)");
+        Log(spawns == 1 ? $"spawned {how}" : $"spawned {how} (back again, #{spawns} this level)");
     }
 
     void OnHurt()

@@ -23,7 +23,7 @@ namespace CysaVel
         /// </summary>
         internal static ManualLogSource Log = null!;
         internal static ConfigEntry<Key> SpawnKey = null!;
-        internal static ConfigEntry<Key> ClearKey = null!;
+        internal static ConfigEntry<Key> DespawnKey = null!;
         internal static ConfigEntry<Key> AttackKey = null!;
         internal static ConfigEntry<Key> RitualKey = null!;
         internal static ConfigEntry<Key> PortalKey = null!;
@@ -109,7 +109,7 @@ namespace CysaVel
             // key.
             SpawnKey = config.Bind("Debug", "SpawnKey", Key.None,
                 "Host only: spawn him SpawnMin to SpawnMax metres' walk from you, or bring the existing one there. None to disable.");
-            ClearKey = config.Bind("Debug", "DespawnKey", Key.None,
+            DespawnKey = config.Bind("Debug", "DespawnKey", Key.None,
                 "Host only: despawn him (his thralls crumble). He comes back later, as monsters do. None to disable.");
             AttackKey = config.Bind("Debug", "AttackKey", Key.None,
                 "Host only: make him use his next attack on the nearest player, whatever the odds and cooldowns: drain, bolt, sweep, then round again. None to disable.");

@@ -487,12 +487,12 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
     {
         if (Notice()) return;
 
-        float go = Plugin.ThrallRoam.Value;
+        float roam = Plugin.ThrallRoam.Value;
 
         if (noise.HasValue)
         {
             if (mode != ThrallMode.Investigate) Enter(ThrallMode.Investigate);
-            GoTo(noise.Value, go * 1.2f);
+            GoTo(noise.Value, roam * 1.2f);
             // Investigating ends on arrival, when stuck, or after twenty seconds, so a sound it
             // cannot reach does not hold it forever.
             if (Arrived(1.5f) || Stuck() || InMode > 20f) { noise = null; Enter(ThrallMode.Roam); }
@@ -503,7 +503,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
 
         if (hasGoal && !Arrived(1.5f) && !Stuck())
         {
-            GoTo(goal, go);
+            GoTo(goal, roam);
             return;
         }
 
@@ -522,7 +522,7 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
         // hasGoal is cleared so GoTo always takes the new point even if it lies within half a
         // metre of the old goal.
         hasGoal = false;
-        GoTo(there, go);
+        GoTo(there, roam);
     }
 
     private void Chase()
@@ -541,10 +541,10 @@ internal sealed class Thrall : MonoBehaviour, IPunObservable
         if (Time.time - lastSeenAt > 4f || Stuck()) { Enter(ThrallMode.Search); return; }
 
         float d = Brain.Flat(target.transform.position - transform.position).magnitude;
-        float down = Mathf.Abs(target.transform.position.y - transform.position.y);
+        float height = Mathf.Abs(target.transform.position.y - transform.position.y);
         // A swipe starts only inside 85 % of reach and within 1.2 m of height, so the strike,
         // checked against full reach, rarely misses a target that just stepped back.
-        if (visible && d <= Plugin.ThrallReach.Value * 0.85f && down < 1.2f && Time.time >= nextSwipe)
+        if (visible && d <= Plugin.ThrallReach.Value * 0.85f && height < 1.2f && Time.time >= nextSwipe)
         {
             StartSwipe();
             return;

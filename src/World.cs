@@ -144,7 +144,7 @@ namespace CysaVel
                 Plugin.Debug($"debug key: {walk:0} m walk from you");
                 Brain.DebugSpawn(where, Facing(where, me.transform.position));
             }
-            if (Pressed(keyboard, Plugin.ClearKey.Value)) Brain.DebugDespawn();
+            if (Pressed(keyboard, Plugin.DespawnKey.Value)) Brain.DebugDespawn();
             if (Pressed(keyboard, Plugin.AttackKey.Value)) Brain.DebugAttack();
             if (Pressed(keyboard, Plugin.DrainKey.Value)) Brain.DebugAttack(Attack.Drain);
             if (Pressed(keyboard, Plugin.BoltKey.Value)) Brain.DebugAttack(Attack.Bolt);

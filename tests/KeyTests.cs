@@ -10,7 +10,7 @@ public class KeyTests
 {
     static (ConfigEntry<Key> entry, Key key)[] Bound => new[]
     {
-        (Plugin.SpawnKey, Key.F5), (Plugin.ClearKey, Key.F6), (Plugin.AttackKey, Key.F7), (Plugin.StunKey, Key.F8),
+        (Plugin.SpawnKey, Key.F5), (Plugin.DespawnKey, Key.F6), (Plugin.AttackKey, Key.F7), (Plugin.StunKey, Key.F8),
         (Plugin.KillKey, Key.F9), (Plugin.PortalKey, Key.F10), (Plugin.RitualKey, Key.F11),
         (Plugin.DrainKey, Key.D), (Plugin.BoltKey, Key.B), (Plugin.SweepKey, Key.S),
     };
