@@ -181,8 +181,8 @@ internal static class Fx
             // These values set up the standard particle shader for additive blending: source alpha
             // added onto the destination, without depth writes.
             m.SetFloat("_Mode", 4); m.SetInt("_BlendOp", 0);
-            m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
-            m.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
+            m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+            m.SetInt("_DstBlend", (int)BlendMode.One);
             m.SetInt("_ZWrite", 0); m.EnableKeyword("_ALPHABLEND_ON");
             m.SetColor("_Color", new Color(tint * 2, tint * 2, tint * 2, 1));
         }
@@ -237,7 +237,7 @@ internal static class Fx
         go.transform.SetParent(parent, false);
         go.AddComponent<MeshFilter>().sharedMesh = quad;
         MeshRenderer r = go.AddComponent<MeshRenderer>();
-        r.sharedMaterial = material; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false;
+        r.sharedMaterial = material; r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = false;
         return go;
     }
 
@@ -373,7 +373,7 @@ internal static class Fx
         ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         var m = ps.main; m.simulationSpace = ParticleSystemSimulationSpace.World; m.playOnAwake = false;
         ParticleSystemRenderer r = go.GetComponent<ParticleSystemRenderer>();
-        r.sharedMaterial = material; r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false;
+        r.sharedMaterial = material; r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = false;
         return ps;
     }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace CysaVel;
 
 // The Necromancer's own vision: players are noticed after enough consecutive sightings, sooner when close.
-internal sealed class Sight(Transform owner, System.Func<float> range)
+internal sealed class Sight(Transform owner, Func<float> range)
 {
     const float Tick = 0.25f;
     const float CloseStanding = 3.5f;
